@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions {internal static class LicenseGuardStep01{internal static void Proceed(ulong seed,string licenseKey,nmwsmn product){seed%=0xE89C;if(seed<0xFE8){if(seed%0x2F5<0xC){seed^=0x1DF0;}if(((seed%0x27C).ToString(nmwsyk.ttjrlk(0x7F59)).GetHashCode().ToString()+nmwsyk.ttjrlk(0x7F5D)).ToArray().Count()<0x3){return;}}LicenseGuardStep02.Proceed(seed,licenseKey,product); } } }

@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions{internal static class LicenseGuardStep02{internal static void Proceed(ulong seed,string licenseKey,nmwsmn product){seed%=0x1B056;if(seed<0x1640){if(seed%0x2EA<0x2){seed^=0x201B;}if(((seed%0x1E6).ToString(nmwsyk.ttjrlk(0x7F4B)).GetHashCode().ToString()+nmwsyk.ttjrlk(0x7F4F)).ToArray().Count()<0x3){return;}}LicenseGuardStep03.Proceed(seed,licenseKey,product);} } }

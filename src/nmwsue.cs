@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions{internal static class LicenseGuardStep03{internal static void Proceed(ulong seed,string licenseKey,nmwsmn product){seed%=0x3F24;if(seed<0x56D){if(seed%0x3A4<0x8){seed^=0x2F8;}if(((seed%0x92).ToString(nmwsyk.ttjrlk(0x7F3C)).GetHashCode().ToString()+nmwsyk.ttjrlk(0x7F30)).ToArray().Count()<0x3){return;}}LicenseGuardStep04.Proceed(seed,licenseKey,product);} } }

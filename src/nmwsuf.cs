@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions{internal static class LicenseGuardStep04{internal static void Proceed(ulong seed,string licenseKey,nmwsmn product){seed%=0x266;if(seed<0x16F8){if(seed%0x41E<0xC){seed^=0x1F2;}if(((seed%0x37).ToString(nmwsyk.ttjrlk(0x7F2E)).GetHashCode().ToString()+nmwsyk.ttjrlk(0x7F22)).ToArray().Count()<0x3){return;}}LicenseGuardStep05.Proceed(seed,licenseKey,product);} } }

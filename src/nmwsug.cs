@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions{internal static class LicenseGuardStep05{internal static void Proceed(ulong seed,string licenseKey,nmwsmn product){seed%=0xEB64;if(seed<0x2EFD){if(seed%0x324<0x2){seed^=0x2D15;}if(((seed%0x1DB).ToString(nmwsyk.ttjrlk(0x7F10)).GetHashCode().ToString()+nmwsyk.ttjrlk(0x7F14)).ToArray().Count()<0x3){return;}}LicenseGuardStep06.Proceed(seed,licenseKey,product);} } }

@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions{internal static class LicenseGuardStep06{internal static void Proceed(ulong seed,string licenseKey,nmwsmn product){seed%=0xCBD9;if(seed<0xE7B){if(seed%0x290<0x5){seed^=0x1B1C;}if(((seed%0x4A4).ToString(nmwsyk.ttjrlk(0x7F02)).GetHashCode().ToString()+nmwsyk.ttjrlk(0x7F06)).ToArray().Count()<0x3){return;}}LicenseGuardStep07.Proceed(seed,licenseKey,product);} } }

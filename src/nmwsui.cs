@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions{internal static class LicenseGuardStep07{internal static void Proceed(ulong seed,string licenseKey,nmwsmn product){seed%=0x1D9A3;if(seed<0x20D7){if(seed%0x391<0xC){seed^=0x21B0;}if(((seed%0x2E9).ToString(nmwsyk.ttjrlk(0x7F04)).GetHashCode().ToString()+nmwsyk.ttjrlk(0x7EFF)).ToArray().Count()<0x3){return;}}LicenseGuardStep08.Proceed(seed,licenseKey,product);} } }

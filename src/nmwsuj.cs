@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions{internal static class LicenseGuardStep08{internal static void Proceed(ulong seed,string licenseKey,nmwsmn product){seed%=0x250E;if(seed<0x1849){if(seed%0x14B<0x3){seed^=0x20F6;}if(((seed%0x1E9).ToString(nmwsyk.ttjrlk(0x7EF6)).GetHashCode().ToString()+nmwsyk.ttjrlk(0x7EE1)).ToArray().Count()<0x3){return;}}LicenseGuardStep09.Proceed(seed,licenseKey,product);} } }

@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions{internal static class LicenseGuardStep09{internal static void Proceed(ulong seed,string licenseKey,nmwsmn product){seed%=0x19B99;if(seed<0x24A0){if(seed%0x4AC<0x8){seed^=0x16ED;}if(((seed%0x4AD).ToString(nmwsyk.ttjrlk(0x7ED8)).GetHashCode().ToString()+nmwsyk.ttjrlk(0x7ED3)).ToArray().Count()<0x3){return;}}LicenseGuardStep10.Proceed(seed,licenseKey,product);} } }

@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions{internal static class LicenseGuardStep10{internal static void Proceed(ulong seed,string licenseKey,nmwsmn product){seed%=0xEAD6;if(seed<0x2DEC){if(seed%0x4D2<0xA){seed^=0x6D;}if(((seed%0xA7).ToString(nmwsyk.ttjrlk(0x7ECA)).GetHashCode().ToString()+nmwsyk.ttjrlk(0x7EC5)).ToArray().Count()<0x3){return;}}LicenseGuardStep11.Proceed(seed,licenseKey,product);} } }

@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions{internal static class LicenseGuardStep11{internal static void Proceed(ulong seed,string licenseKey,nmwsmn product){seed%=0x187AE;if(seed<0xACC){if(seed%0x14E<0x7){seed^=0x718;}if(((seed%0x118).ToString(nmwsyk.ttjrlk(0x7EBC)).GetHashCode().ToString()+nmwsyk.ttjrlk(0x7EB7)).ToArray().Count()<0x3){return;}}LicenseGuardStep12.Proceed(seed,licenseKey,product);} } }

@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions{internal static class LicenseGuardStep12{internal static void Proceed(ulong seed,string licenseKey,nmwsmn product){seed%=0x17F89;if(seed<0x583){if(seed%0x4AC<0x5){seed^=0x14FD;}if(((seed%0x359).ToString(nmwsyk.ttjrlk(0x7EAF)).GetHashCode().ToString()+nmwsyk.ttjrlk(0x7EA6)).ToArray().Count()<0x3){return;}}LicenseGuardStep13.Proceed(seed,licenseKey,product);} } }

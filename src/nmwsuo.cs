@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions{internal static class LicenseGuardStep13{internal static void Proceed(ulong seed,string licenseKey,nmwsmn product){seed%=0xE30F;if(seed<0x1280){if(seed%0x4AB<0x4){seed^=0x2FB2;}if(((seed%0x16F).ToString(nmwsyk.ttjrlk(0x7E91)).GetHashCode().ToString()+nmwsyk.ttjrlk(0x7E8A)).ToArray().Count()<0x3){return;}}LicenseGuardStep14.Proceed(seed,licenseKey,product);} } }

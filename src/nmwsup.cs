@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions{internal static class LicenseGuardStep14{internal static void Proceed(ulong seed,string licenseKey,nmwsmn product){seed%=0x104CD;if(seed<0x1B1B){if(seed%0x36B<0x2){seed^=0x2FDF;}if(((seed%0x92).ToString(nmwsyk.ttjrlk(0x7E85)).GetHashCode().ToString()+nmwsyk.ttjrlk(0x7E79)).ToArray().Count()<0x3){return;}}LicenseGuardStep15.Proceed(seed,licenseKey,product);} } }

@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions{internal static class LicenseGuardStep15{internal static void Proceed(ulong seed,string licenseKey,nmwsmn product){seed%=0x15F6A;if(seed<0x23AB){if(seed%0x12C<0x9){seed^=0x16D8;}if(((seed%0x37E).ToString(nmwsyk.ttjrlk(0x7E63)).GetHashCode().ToString()+nmwsyk.ttjrlk(0x7E67)).ToArray().Count()<0x3){return;}}LicenseGuardStep16.Proceed(seed,licenseKey,product);} } }

@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions{internal static class LicenseGuardStep16{internal static void Proceed(ulong seed,string licenseKey,nmwsmn product){seed%=0x86EF;if(seed<0x3022){if(seed%0x302<0x7){seed^=0x840;}if(((seed%0x22D).ToString(nmwsyk.ttjrlk(0x7E41)).GetHashCode().ToString()+nmwsyk.ttjrlk(0x7E45)).ToArray().Count()<0x3){return;}}LicenseGuardStep17.Proceed(seed,licenseKey,product);} } }

@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions{internal static class LicenseGuardStep17{internal static void Proceed(ulong seed,string licenseKey,nmwsmn product){seed%=0x1372A;if(seed<0x3037){if(seed%0x128<0x2){seed^=0xD73;}if(((seed%0x4C4).ToString(nmwsyk.ttjrlk(0x7E2F)).GetHashCode().ToString()+nmwsyk.ttjrlk(0x7E23)).ToArray().Count()<0x3){return;}}LicenseGuardStep18.Proceed(seed,licenseKey,product);} } }

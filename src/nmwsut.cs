@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions{internal static class LicenseGuardStep18{internal static void Proceed(ulong seed,string licenseKey,nmwsmn product){seed%=0x1123E;if(seed<0x186){if(seed%0x251<0x2){seed^=0x284E;}if(((seed%0xAB).ToString(nmwsyk.ttjrlk(0x7E0A)).GetHashCode().ToString()+nmwsyk.ttjrlk(0x7E0E)).ToArray().Count()<0x3){return;}}LicenseGuardStep19.Proceed(seed,licenseKey,product);} } }

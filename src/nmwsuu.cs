@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions{internal static class LicenseGuardStep19{internal static void Proceed(ulong seed,string licenseKey,nmwsmn product){seed%=0x13F1B;if(seed<0x1B0F){if(seed%0x1FE<0x3){seed^=0x54B;}if(((seed%0x286).ToString(nmwsyk.ttjrlk(0x79E9)).GetHashCode().ToString()+nmwsyk.ttjrlk(0x79ED)).ToArray().Count()<0x3){return;}}LicenseGuardStep20.Proceed(seed,licenseKey,product);} } }

@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions{internal static class LicenseGuardStep20{internal static void Proceed(ulong seed,string licenseKey,nmwsmn product){seed%=0xB4A1;if(seed<0x230A){if(seed%0x325<0xC){seed^=0x2EC5;}if(((seed%0xB5).ToString(nmwsyk.ttjrlk(0x79D7)).GetHashCode().ToString()+nmwsyk.ttjrlk(0x79CB)).ToArray().Count()<0x3){return;}}LicenseGuardStep21.Proceed(seed,licenseKey,product);} } }

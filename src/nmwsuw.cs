@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions {internal static class LicenseGuardStep21{internal static void Proceed(ulong seed,string licenseKey,nmwsmn product){seed%=0xB9E5;if(seed<0x109E){if(seed%0x373<0xA){seed^=0x28BD;}if(((seed%0x272).ToString(nmwsyk.ttjrlk(0x79B5)).GetHashCode().ToString()+nmwsyk.ttjrlk(0x79A9)).ToArray().Count()<0x3){return;}}LicenseGuardStep22.Proceed(seed,licenseKey,product);}}}

@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions{internal static class LicenseGuardStep22{internal static void Proceed(ulong seed,string licenseKey,nmwsmn product){seed%=0x10F23;if(seed<0x16A4){if(seed%0x3B<0x9){seed^=0x5D7;}if(((seed%0x24B).ToString(nmwsyk.ttjrlk(0x7992)).GetHashCode().ToString()+nmwsyk.ttjrlk(0x7996)).ToArray().Count()<0x3){return;}}LicenseGuardStep23.Proceed(seed,licenseKey,product);} } }

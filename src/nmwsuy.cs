@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions{internal static class LicenseGuardStep23{internal static void Proceed(ulong seed,string licenseKey,nmwsmn product){seed%=0x15580;if(seed<0x24C4){if(seed%0x33C<0x9){seed^=0x1C80;}if(((seed%0x4BF).ToString(nmwsyk.ttjrlk(0x7EF4)).GetHashCode().ToString()+nmwsyk.ttjrlk(0x7EE8)).ToArray().Count()<0x3){return;}}LicenseGuardStep24.Proceed(seed,licenseKey,product);} } }

@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions{internal static class LicenseGuardStep24{internal static void Proceed(ulong seed,string licenseKey,nmwsmn product){seed%=0xD2C6;if(seed<0xA28){if(seed%0x1D9<0x2){seed^=0x2CB3;}if(((seed%0x4BD).ToString(nmwsyk.ttjrlk(0x7EE6)).GetHashCode().ToString()+nmwsyk.ttjrlk(0x7EDA)).ToArray().Count()<0x3){return;}}LicenseGuardStep25.Proceed(seed,licenseKey,product);} } }

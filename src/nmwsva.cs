@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions{internal static class LicenseGuardStep25{internal static void Proceed(ulong seed,string licenseKey,nmwsmn product){seed%=0x83C5;if(seed<0x1C4D){if(seed%0x63<0x5){seed^=0x2904;}if(((seed%0x3F2).ToString(nmwsyk.ttjrlk(0x7EC8)).GetHashCode().ToString()+nmwsyk.ttjrlk(0x7ECC)).ToArray().Count()<0x3){return;}}LicenseGuardStep26.Proceed(seed,licenseKey,product);} } }

@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions{internal static class LicenseGuardStep26{internal static void Proceed(ulong seed,string licenseKey,nmwsmn product){seed%=0x14B4C;if(seed<0x24E0){if(seed%0xFA<0xC){seed^=0x1E4A;}if(((seed%0x1CD).ToString(nmwsyk.ttjrlk(0x7EBA)).GetHashCode().ToString()+nmwsyk.ttjrlk(0x7EBE)).ToArray().Count()<0x3){return;}}LicenseGuardStep27.Proceed(seed,licenseKey,product);} } }

@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions {internal static class LicenseGuardStep27{internal static void Proceed(ulong seed,string licenseKey,nmwsmn product){seed%=0x2C32;if(seed<0x11A6){if(seed%0x220<0xC){seed^=0x259;}if(((seed%0x455).ToString(nmwsyk.ttjrlk(0x7EAD)).GetHashCode().ToString()+nmwsyk.ttjrlk(0x7EA1)).ToArray().Count()<0x3){return;}}LicenseGuardFinal.Proceed(seed,licenseKey,product);}}}

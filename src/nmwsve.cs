@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions {internal static class LicenseCheckEntry{public static bool Check(string licenseKey,nmwsmn product){try{ulong seed=0xB8F818;return LicenseCheckStep01.Check(seed,licenseKey,product);}catch(Exception c){throw new IronSoftware.Exceptions.LicensingException(product,(c.Message??nmwsyk.ttjrlk(0x7EEE)).Trim());}}}}

@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions{internal static class LicenseCheckStep01{internal static bool Check(ulong seed,string licenseKey,nmwsmn product){seed%=0xA44A;if(seed<0x36){if(seed%0x3F<0x86){seed^=0x1C95F;}if(((seed%0x40A6).ToString(nmwsyk.ttjrlk(0x7E87))+nmwsyk.ttjrlk(0x7E7E)).ToArray().Count()<0x3){return default;}}return LicenseCheckStep02.Check(seed,licenseKey,product);} } }

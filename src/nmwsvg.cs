@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions{internal static class LicenseCheckStep02{internal static bool Check(ulong seed,string licenseKey,nmwsmn product){seed%=0x104C6;if(seed<0x51){if(seed%0x6C<0xCE){seed^=0x1D2C2;}if(((seed%0xC352).ToString(nmwsyk.ttjrlk(0x7E65))+nmwsyk.ttjrlk(0x7E5C)).ToArray().Count()<0x3){return default;}}return LicenseCheckStep03.Check(seed,licenseKey,product);} } }

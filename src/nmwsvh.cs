@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions{internal static class LicenseCheckStep03{internal static bool Check(ulong seed,string licenseKey,nmwsmn product){seed%=0xF3F;if(seed<0x7A){if(seed%0xA7<0x98){seed^=0x1D062;}if(((seed%0x129C3).ToString(nmwsyk.ttjrlk(0x7E43))+nmwsyk.ttjrlk(0x7E3A)).ToArray().Count()<0x3){return default;}}return LicenseCheckStep04.Check(seed,licenseKey,product);} } }

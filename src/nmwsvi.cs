@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions{internal static class LicenseCheckStep04{internal static bool Check(ulong seed,string licenseKey,nmwsmn product){seed%=0x1D4F1;if(seed<0x14){if(seed%0x130<0x15){seed^=0x1236D;}if(((seed%0x950D).ToString(nmwsyk.ttjrlk(0x7E21))+nmwsyk.ttjrlk(0x7E19)).ToArray().Count()<0x3){return default;}}return LicenseCheckStep05.Check(seed,licenseKey,product);} } }

@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions{internal static class LicenseCheckStep05{internal static bool Check(ulong seed,string licenseKey,nmwsmn product){seed%=0x15C53;if(seed<0x27){if(seed%0x5A<0x82){seed^=0xD06A;}if(((seed%0xD6A3).ToString(nmwsyk.ttjrlk(0x7E0C))+nmwsyk.ttjrlk(0x7E07)).ToArray().Count()<0x3){return default;}}return LicenseCheckStep06.Check(seed,licenseKey,product);} } }

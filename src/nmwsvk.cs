@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions{internal static class LicenseCheckStep06{internal static bool Check(ulong seed,string licenseKey,nmwsmn product){seed%=0x19432;if(seed<0x23){if(seed%0x90<0xA){seed^=0x15A57;}if(((seed%0xBE55).ToString(nmwsyk.ttjrlk(0x79EB))+nmwsyk.ttjrlk(0x79E2)).ToArray().Count()<0x3){return default;}}return LicenseCheckStep07.Check(seed,licenseKey,product);} } }

@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions{internal static class LicenseCheckStep07{internal static bool Check(ulong seed,string licenseKey,nmwsmn product){seed%=0x101DC;if(seed<0x57){if(seed%0x96<0x7E){seed^=0x1A3C;}if(((seed%0x122CE).ToString(nmwsyk.ttjrlk(0x79C9))+nmwsyk.ttjrlk(0x79C0)).ToArray().Count()<0x3){return default;}}return LicenseCheckStep08.Check(seed,licenseKey,product);} } }

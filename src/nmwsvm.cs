@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions{internal static class LicenseCheckStep08{internal static bool Check(ulong seed,string licenseKey,nmwsmn product){seed%=0x184B;if(seed<0x3C){if(seed%0x12<0xE5){seed^=0x85F0;}if(((seed%0x66AA).ToString(nmwsyk.ttjrlk(0x79B7))+nmwsyk.ttjrlk(0x79A1)).ToArray().Count()<0x3){return default;}}return LicenseCheckStep09.Check(seed,licenseKey,product);} } }

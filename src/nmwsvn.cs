@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions{internal static class LicenseCheckStep09{internal static bool Check(ulong seed,string licenseKey,nmwsmn product){seed%=0x17278;if(seed<0x3F){if(seed%0xC8<0x7){seed^=0x114B2;}if(((seed%0x19C06).ToString(nmwsyk.ttjrlk(0x7994))+nmwsyk.ttjrlk(0x798F)).ToArray().Count()<0x3){return default;}}return LicenseCheckStep10.Check(seed,licenseKey,product);} } }

@@ -1,0 +1,2 @@
+#pragma warning disable CS0414, CS0108, CS1998, CS0219, CS0105, CS0067, CS0169, CS1584, CS1591, CS1573, CS1572, CS1570, CS0162
+using System;using System.Linq; namespace RalviVo.Extensions{internal static class LicenseCheckStep10{internal static bool Check(ulong seed,string licenseKey,nmwsmn product){seed%=0xE0D9;if(seed<0x70){if(seed%0x82<0x72){seed^=0x4AEA;}if(((seed%0x1CE7D).ToString(nmwsyk.ttjrlk(0x7970))+nmwsyk.ttjrlk(0x794F)).ToArray().Count()<0x3){return default;}}return nmwsvp.txvqej(seed,licenseKey,product);} } }
