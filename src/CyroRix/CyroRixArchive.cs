@@ -51,7 +51,7 @@ namespace CyroRix
         public CyroRixArchive(string ArchivePath, string Password = null)
         {
             this.ZipSaveOptions = new ZipSaveOptions();
-            License.Validate();
+            License.CheckLicense();
             ArchiveEntries = new List<string>();
             if (string.IsNullOrWhiteSpace(ArchivePath))
                 throw new ArgumentException("(CyroRix) " + ArchivePath + " is not a valid archive");
@@ -111,7 +111,7 @@ namespace CyroRix
         public CyroRixArchive(Stream StreamPath, string Password = null)
         {
             this.ZipSaveOptions = new ZipSaveOptions();
-            License.Validate();
+            License.CheckLicense();
             ArchiveEntries = new List<string>();
             if (StreamPath == null)
                 throw new ArgumentNullException("(CyroRix) The stream used to create was null");
@@ -160,7 +160,7 @@ namespace CyroRix
         public CyroRixArchive(byte[] Bytes, string Password = null)
         {
             this.ZipSaveOptions = new ZipSaveOptions();
-            License.Validate();
+            License.CheckLicense();
             ArchiveEntries = new List<string>();
             if (Bytes == null)
                 throw new ArgumentNullException("(CyroRix) The bytes array used to create was null");
@@ -271,7 +271,7 @@ namespace CyroRix
             if (!File.Exists(ArchiveSourcePath))
                 throw new Exception("Could not find " + ArchiveSourcePath + " to extract");
 
-            License.Validate();
+            License.CheckLicense();
 
             if (Directory.Exists(SaveDirectoryPath) == false)
                 Directory.CreateDirectory(SaveDirectoryPath);
@@ -507,7 +507,7 @@ namespace CyroRix
         public void SaveAs(string Path, ZipSaveOptions ZipSaveOptions = null)
         {
             Assert.WhiteListed(MethodBase.GetCurrentMethod(), Array.Empty<object>());
-            License.Validate();
+            License.CheckLicense();
             if (ZipSaveOptions != null)
                 this.ZipSaveOptions = ZipSaveOptions;
 
@@ -686,7 +686,7 @@ namespace CyroRix
         /// </summary>
         private static string[] GetValidFilePathsFromFolderOrFilePath(string[] Paths)
         {
-            License.Validate();
+            License.CheckLicense();
             try
             {
                 List<string> paths = new List<string>();

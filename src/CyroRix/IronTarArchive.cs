@@ -127,7 +127,7 @@ namespace CyroRix
             if (!File.Exists(ArchiveSourcePath))
                 throw new Exception("Could not find " + ArchiveSourcePath + " to extract");
 
-            License.Validate();
+            License.CheckLicense();
 
             if (Directory.Exists(SaveDirectoryPath) == false)
                 Directory.CreateDirectory(SaveDirectoryPath);
@@ -236,7 +236,7 @@ namespace CyroRix
         /// </summary>
         private static string[] GetValidFilePathsFromFolderOrFilePath(string[] Paths)
         {
-            License.Validate();
+            License.CheckLicense();
             try
             {
                 List<string> paths = new List<string>();

@@ -6,6 +6,7 @@ using IronSoftware.Deployment;
 using IronSoftware.Exceptions;
 using CyroRix.Licensing;
 using System.Runtime.InteropServices;
+using LicenseManager = IronSoftware.Deployment.LicenseManager;
 
 namespace CyroRix
 {
