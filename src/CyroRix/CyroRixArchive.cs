@@ -46,7 +46,7 @@ namespace CyroRix
 
         /// <summary>
         /// Copies the file into memory for zipFile, so later Delete/ReplaceEntry/Comment edits
-        /// change only that copy until Save. The password is checked against the first entry only.
+        /// change only that copy until Save. The password is checked by testing the archive with it.
         /// </summary>
         public CyroRixArchive(string ArchivePath, string Password = null)
         {
@@ -80,15 +80,12 @@ namespace CyroRix
                         if (string.IsNullOrEmpty(Password))
                             throw new ArgumentNullException("(CyroRix) This Archive has encrypted entries, please supply a valid password to the constructor CyroRixArchive(" + ArchivePath);
 
-                        zipInputStream.Password = Password;
-                        // The password is applied, then the next entry is read. A null result is
-                        // taken to mean a wrong password, so a correctly encrypted archive with a
-                        // single entry also fails here.
-                        var decryptedzipentry = zipInputStream.GetNextEntry();
-                        if (decryptedzipentry == null)
+                        // The archive is tested with the password applied; a wrong password
+                        // fails the test.
+                        zipFile.Password = Password;
+                        if (!zipFile.TestArchive(true))
                             throw new Exception("(CyroRix) Incorrect password");
 
-                        zipFile.Password = Password;
                         // The password is stored in the save options, so saving writes the archive
                         // encrypted again unless RemoveEncryption is called.
                         this.ZipSaveOptions.Password = Password;
@@ -135,12 +132,10 @@ namespace CyroRix
                     if (string.IsNullOrEmpty(Password))
                         throw new ArgumentNullException("(CyroRix) This Archive has encrypted entries, please supply a valid password to the constructor CyroRixArchive(Stream)");
 
-                    zipInputStream.Password = Password;
-                    var decryptedzipentry = zipInputStream.GetNextEntry();
-                    if (decryptedzipentry == null)
+                    zipFile.Password = Password;
+                    if (!zipFile.TestArchive(true))
                         throw new Exception("(CyroRix) Incorrect password");
 
-                    zipFile.Password = Password;
                     this.ZipSaveOptions.Password = Password;
                 }
                 else
@@ -183,12 +178,10 @@ namespace CyroRix
                 if (string.IsNullOrEmpty(Password))
                     throw new ArgumentNullException("(CyroRix) This Archive has encrypted entries, please supply a valid password to the constructor CyroRixArchive(Byte[])");
 
-                zipInputStream.Password = Password;
-                var decryptedzipentry = zipInputStream.GetNextEntry();
-                if (decryptedzipentry == null)
+                zipFile.Password = Password;
+                if (!zipFile.TestArchive(true))
                     throw new Exception("(CyroRix) Incorrect password");
 
-                zipFile.Password = Password;
                 this.ZipSaveOptions.Password = Password;
             }
             else
@@ -376,12 +369,14 @@ namespace CyroRix
 
         /// <summary>
         /// Only 0–9 is accepted; the clamps below leave 1–9 as given and raise 0 to 1. The level
-        /// goes to zipOutputStream, not to the temporary stream used by SaveAs.
+        /// is kept in ZipSaveOptions and goes to zipOutputStream, whose level SaveAs copies to the
+        /// stream it writes.
         /// </summary>
         public void Compression(int Compression)
         {
             if (Compression < 0 || Compression > 9)
                 throw new ArgumentException(string.Format("The compression value supplied {0} is invalid\nIt must be anumber between 0 and 9", Compression));
+            this.ZipSaveOptions.Compression = Compression;
 
             if (Compression < 1)
                 zipOutputStream.SetLevel(1);
@@ -575,6 +570,8 @@ namespace CyroRix
         private void SaveZipArchiveInternal(ZipOutputStream tmpOutputArchiveStream)
         {
             Compression(this.ZipSaveOptions.Compression);
+            tmpOutputArchiveStream.SetLevel(zipOutputStream.GetLevel());
+            tmpOutputArchiveStream.SetComment(zipFile.ZipFileComment);
 
             if (this.ZipSaveOptions.Password != null)
             {
