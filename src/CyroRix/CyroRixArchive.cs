@@ -73,9 +73,9 @@ namespace CyroRix
                 {
                     var nextEntry = zipInputStream.GetNextEntry();
 
-                    // GetNextEntry returns null for an archive with no entries, and this line
-                    // would then throw a NullReferenceException.
-                    if (nextEntry.IsCrypted)
+                    // GetNextEntry returns null for an archive with no entries, which opens as
+                    // an unencrypted one.
+                    if (nextEntry != null && nextEntry.IsCrypted)
                     {
                         if (string.IsNullOrEmpty(Password))
                             throw new ArgumentNullException("(CyroRix) This Archive has encrypted entries, please supply a valid password to the constructor CyroRixArchive(" + ArchivePath);
@@ -127,7 +127,7 @@ namespace CyroRix
             {
                 var nextEntry = zipInputStream.GetNextEntry();
 
-                if (nextEntry.IsCrypted)
+                if (nextEntry != null && nextEntry.IsCrypted)
                 {
                     if (string.IsNullOrEmpty(Password))
                         throw new ArgumentNullException("(CyroRix) This Archive has encrypted entries, please supply a valid password to the constructor CyroRixArchive(Stream)");
@@ -173,7 +173,7 @@ namespace CyroRix
             ZipInputStream zipInputStream = new ZipInputStream(memorystream);
             var nextEntry = zipInputStream.GetNextEntry();
 
-            if (nextEntry.IsCrypted)
+            if (nextEntry != null && nextEntry.IsCrypted)
             {
                 if (string.IsNullOrEmpty(Password))
                     throw new ArgumentNullException("(CyroRix) This Archive has encrypted entries, please supply a valid password to the constructor CyroRixArchive(Byte[])");
@@ -308,9 +308,9 @@ namespace CyroRix
                                 }
                             }
                         }
-                        catch
+                        catch (ZipException ex)
                         {
-                            throw new ArgumentException("(CyroRix) Unable to extract encrypted entries, please supply a valid password.");
+                            throw new ArgumentException("(CyroRix) Unable to extract encrypted entries, please supply a valid password.", ex);
                         }
                     }
                 }
@@ -576,7 +576,6 @@ namespace CyroRix
             if (this.ZipSaveOptions.Password != null)
             {
                 tmpOutputArchiveStream.Password = this.ZipSaveOptions.Password;
-                zipFile.Password = this.ZipSaveOptions.Password;
             }
 
             //If the archive has entries and no .Add() entries
@@ -652,9 +651,8 @@ namespace CyroRix
 
                 var zent = new ZipEntry(Path.GetFileName(entry));
                 zent.DateTime = DateTime.Now;
-                // The method is applied even when no password is set. This differs from existing
-                // entries, which check the password first.
-                zent.AESKeySize = (int)this.ZipSaveOptions.EncryptionMethod;
+                // As for existing entries, the method applies only when a password is set.
+                zent.AESKeySize = this.ZipSaveOptions.Password == null ? 0 : (int)this.ZipSaveOptions.EncryptionMethod;
 
                 // Dynamic Zip64 allows entries over 4 GB without knowing the size in advance,
                 // because Size is not set on this entry.

@@ -134,17 +134,18 @@ namespace CyroRix
             // a tar bundle; "a.bz2" is unpacked as a single file.
             if (Path.GetExtension(GetArchiveName(ArchiveSourcePath)) == ".tar")
             {
-                var fileStream = File.OpenRead(ArchiveSourcePath);
-                var stream = new BZip2InputStream(fileStream);
-                // Encoding.Default sets how entry names in the tar are decoded and depends on the
-                // platform.
-                var tarArchive = TarArchive.CreateInputTarArchive(stream, Encoding.Default);
-                tarArchive.ExtractContents(SaveDirectoryPath);
-                // The closes are not in a finally block, so if extraction throws, the streams stay
-                // open.
-                tarArchive.Close();
-                stream.Close();
-                fileStream.Close();
+                // The usings close the file and the bzip2 stream even if extraction throws.
+                using (var fileStream = File.OpenRead(ArchiveSourcePath))
+                using (var stream = new BZip2InputStream(fileStream))
+                {
+                    // Encoding.Default sets how entry names in the tar are decoded and depends on
+                    // the platform.
+                    var tarArchive = TarArchive.CreateInputTarArchive(stream, Encoding.Default);
+                    tarArchive.ExtractContents(SaveDirectoryPath);
+                    tarArchive.Close();
+                    stream.Close();
+                    fileStream.Close();
+                }
             }
             else
             {

@@ -172,18 +172,20 @@ namespace CyroRix
             if (!Directory.Exists(SaveDirectoryPath))
                 Directory.CreateDirectory(SaveDirectoryPath);
 
-            // Matches both "x.tar.gz" (by the inner extension) and a path whose own extension
+            // Matches "x.tar.gz" (by the inner extension), "x.tgz", and a path whose own extension
             // equals DefaultTarFileExtention.
-            if (Path.GetExtension(GetArchiveName(ArchiveSourcePath)) == DefaultTarFileExtention || Path.GetExtension(ArchiveSourcePath) == DefaultTarFileExtention)
+            if (Path.GetExtension(GetArchiveName(ArchiveSourcePath)) == DefaultTarFileExtention || Path.GetExtension(ArchiveSourcePath) == DefaultTarFileExtention || Path.GetExtension(ArchiveSourcePath) == ".tgz")
             {
-                var fileStream = File.OpenRead(ArchiveSourcePath);
-                var stream = new GZipInputStream(fileStream);
-                TarArchive tarArchive = TarArchive.CreateInputTarArchive(stream, Encoding.Default);
-                tarArchive.ExtractContents(SaveDirectoryPath);
-                // These closes are skipped if extraction throws, leaving the file handle open.
-                tarArchive.Close();
-                stream.Close();
-                fileStream.Close();
+                // The usings close the file and the gzip stream even if extraction throws.
+                using (var fileStream = File.OpenRead(ArchiveSourcePath))
+                using (var stream = new GZipInputStream(fileStream))
+                {
+                    TarArchive tarArchive = TarArchive.CreateInputTarArchive(stream, Encoding.Default);
+                    tarArchive.ExtractContents(SaveDirectoryPath);
+                    tarArchive.Close();
+                    stream.Close();
+                    fileStream.Close();
+                }
             }
             else
             {

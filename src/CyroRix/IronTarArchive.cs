@@ -25,22 +25,22 @@ namespace CyroRix
         }
 
         /// <summary>
-        /// ArchivePath becomes the Save() target. The path is also read as input: an existing file,
-        /// or every file under a folder, is added as an entry of the new archive. It is not parsed
-        /// as an existing tar.
+        /// ArchivePath becomes the Save() target, or for a folder the folder's path with ".tar"
+        /// appended. The path is also read as input: an existing file, or every file under a
+        /// folder, is added as an entry of the new archive. It is not parsed as an existing tar.
         /// </summary>
         public IronTarArchive(string ArchivePath)
         {
             if (string.IsNullOrWhiteSpace(ArchivePath))
                 throw new ArgumentException("(CyroRix) " + ArchivePath + " must not be empty");
 
-            _storedArchivePath = ArchivePath;
+            _storedArchivePath = Directory.Exists(ArchivePath) ? ArchivePath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + ".tar" : ArchivePath;
             _internalStream = new MemoryStream();
             tarOutputStream = new TarOutputStream(_internalStream, System.Text.Encoding.Default);
 
             // Throws FileNotFoundException if ArchivePath is neither an existing file nor an
             // existing folder.
-            var paths = GetValidFilePathsFromFolderOrFilePath(new string[] { _storedArchivePath });
+            var paths = GetValidFilePathsFromFolderOrFilePath(new string[] { ArchivePath });
             foreach (string filePath in paths)
             {
                 Add(filePath);

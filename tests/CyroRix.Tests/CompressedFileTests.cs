@@ -47,8 +47,11 @@ namespace CyroRixTests
 
             IronGZipArchive.ExtractArchiveToDirectory(PathOf("bundle.tar.gz"), PathOf("out"));
             IronGZipArchive.ExtractTGZArchiveToDirectory(PathOf("bundle.tar.gz"), PathOf("tgz"));
+            File.Copy(PathOf("bundle.tar.gz"), PathOf("bundle.tgz"));
+            IronGZipArchive.ExtractTGZArchiveToDirectory(PathOf("bundle.tgz"), PathOf("short"));
             Assert.Equal("alpha", File.ReadAllText(PathOf("out/a.txt")));
             Assert.Equal("beta", File.ReadAllText(PathOf("tgz/b.txt")));
+            Assert.Equal("beta", File.ReadAllText(PathOf("short/b.txt")));
         }
 
         [Fact]

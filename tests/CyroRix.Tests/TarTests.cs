@@ -26,6 +26,11 @@ namespace CyroRixTests
             stored.Save();
             Assert.Equal(new[] { "c.txt", "a.txt", "b.txt" }, stored.GetArchiveEntryNames());
 
+            Write("folder/d.txt", "delta");
+            var folder = new IronTarArchive(PathOf("folder"));
+            folder.Save();
+            Assert.Equal(new[] { "d.txt" }, folder.GetArchiveEntryNames());
+
             IronTarArchive.ExtractArchiveToDirectory(PathOf("files.tar"), PathOf("out"));
             Assert.Equal("alpha", File.ReadAllText(PathOf("out/a.txt")));
             Assert.Equal("beta", File.ReadAllText(PathOf("out/b.txt")));

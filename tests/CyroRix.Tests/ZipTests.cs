@@ -107,6 +107,19 @@ namespace CyroRixTests
         }
 
         [Fact]
+        public void EmptyArchiveOpens()
+        {
+            var zip = PathOf("empty.zip");
+            using (var output = new ZipOutputStream(File.Create(zip)))
+                output.Finish();
+
+            Assert.Equal(0, new CyroRixArchive(zip).Count);
+            using (var stream = File.OpenRead(zip))
+                Assert.Equal(0, new CyroRixArchive(stream).Count);
+            Assert.Equal(0, new CyroRixArchive(File.ReadAllBytes(zip)).Count);
+        }
+
+        [Fact]
         public void SaveWithoutStoredPathIsRefused()
         {
             var archive = CyroRixArchive.FromFile(Write("a.txt", "alpha"));
@@ -150,6 +163,27 @@ namespace CyroRixTests
             opened.SaveAs(PathOf("plain.zip"));
             Assert.Throws<ArgumentNullException>(() => new CyroRixArchive(PathOf("plain.zip"), "pw"));
             Assert.Equal("alpha", Extracted(PathOf("plain.zip"), "a.txt"));
+
+            var aes = CyroRixArchive.FromFile(Write("b.txt", "beta"));
+            aes.Encrypt("pw", EncryptionMethods.AES256);
+            aes.RemoveEncryption();
+            aes.SaveAs(PathOf("aes-removed.zip"));
+            Assert.Equal("beta", Extracted(PathOf("aes-removed.zip"), "b.txt"));
+        }
+
+        [Fact]
+        public void OpenedArchiveTakesANewPassword()
+        {
+            var zip = PathOf("secret.zip");
+            var archive = CyroRixArchive.FromFile(Write("a.txt", "alpha"));
+            archive.Encrypt("old", EncryptionMethods.AES256);
+            archive.SaveAs(zip);
+
+            var opened = new CyroRixArchive(zip, "old");
+            opened.Encrypt("new", EncryptionMethods.AES128);
+            opened.SaveAs(PathOf("renewed.zip"));
+            Assert.Equal("alpha", Extracted(PathOf("renewed.zip"), "a.txt", "new"));
+            Assert.Equal("(CyroRix) Incorrect password", Assert.Throws<Exception>(() => new CyroRixArchive(PathOf("renewed.zip"), "old")).Message);
         }
 
         [Fact]
