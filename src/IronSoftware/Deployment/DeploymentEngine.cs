@@ -16,8 +16,8 @@ namespace IronSoftware.Deployment
     abstract class DeploymentEngine
     {
         /// <summary>
-        /// Shared across all callers with no locking, so concurrent first calls to Deploy can each
-        /// create, deploy and add their own instance of the same type.
+        /// Shared across all callers; Deploy and GetDeployment lock on it, so concurrent first calls
+        /// to Deploy create and deploy one instance of a type.
         /// </summary>
         static readonly List<SmartDeploymentBase> _deploymentCache = new List<SmartDeploymentBase>();
 
@@ -33,6 +33,7 @@ namespace IronSoftware.Deployment
         /// </summary>
         public static T Deploy<T>(string custom_dir, bool download) where T : SmartDeploymentBase
         {
+            lock (_deploymentCache)
             try
             {
                 // Lookup is by exact runtime type, so a subclass of T is never returned for T, and
@@ -61,10 +62,9 @@ namespace IronSoftware.Deployment
                                 {
                                     version = "x86_64";
                                 }                                    
-                                // The full command line is treated as a path and "..", "lib" and
-                                // the architecture are appended; Path.Combine throws if the
-                                // command line holds characters invalid in a path.
-                                basePath = Path.GetFullPath(Path.Combine(Environment.CommandLine, "..", "lib", version));
+                                // The program's path (the first command-line argument) is taken,
+                                // and "..", "lib" and the architecture are appended.
+                                basePath = Path.GetFullPath(Path.Combine(Environment.GetCommandLineArgs()[0], "..", "lib", version));
                                 break;
                             default:
                                 basePath = AppDomain.CurrentDomain.BaseDirectory;
@@ -132,9 +132,9 @@ namespace IronSoftware.Deployment
             // first space.
             Logger.Log($"Executing command '{command}' in '{working_dir}'", ConsoleColor.DarkYellow);
             output_str = string.Empty;
-            // The index is taken on the trimmed string but applied to the untrimmed one, so
-            // leading spaces shift the split point.
-            int first_space = command.Trim().IndexOf(' ');
+            // The command is trimmed first, so leading spaces do not shift the split point.
+            command = command.Trim();
+            int first_space = command.IndexOf(' ');
             string app = command;
             string args = string.Empty;
             if (first_space > 0)
@@ -160,8 +160,8 @@ namespace IronSoftware.Deployment
                 StringBuilder output = new StringBuilder();
                 StringBuilder error = new StringBuilder();
 
-                // A return of 0 only means the output streams closed in time; the process exit
-                // code is never read.
+                // When waiting, the process exit code is returned once the output streams have
+                // closed and the process has exited in time.
                 int ret_val = -1;//-1 = nothing executed
 
                 // Use using statements for auto disposal
@@ -209,9 +209,10 @@ namespace IronSoftware.Deployment
                         Thread.Sleep(100);
                     }
                     else if (outputWaitHandle.WaitOne(300000) &&
-                             errorWaitHandle.WaitOne(300000))
+                             errorWaitHandle.WaitOne(300000) &&
+                             process.WaitForExit(300000))
                     {
-                        ret_val = 0;
+                        ret_val = process.ExitCode;
                     }
                     else
                     {
@@ -334,7 +335,9 @@ namespace IronSoftware.Deployment
         /// </summary>
         public static T GetDeployment<T>() where T : IDeployment
         {
-            IDeployment deployment = _deploymentCache.FirstOrDefault(d => d.GetType() == typeof(T) && d.IsDeployed);
+            IDeployment deployment;
+            lock (_deploymentCache)
+                deployment = _deploymentCache.FirstOrDefault(d => d.GetType() == typeof(T) && d.IsDeployed);
 
             if (deployment != null) 
             {

@@ -106,7 +106,8 @@ namespace IronSoftware.Deployment
                     var arch = Helper.GetArch();
                     var os = Helper.GetOS();
                     var sourceDir = System.IO.Path.Combine("runtimes", $"{os}-{arch}", "native").Replace("\\", "/");
-                    var destDir = Directory.EnumerateDirectories(Path).ToList().First();
+                    // A folder with no subfolder yet is itself the destination.
+                    var destDir = Directory.EnumerateDirectories(Path).FirstOrDefault() ?? Path;
                     this.Extract(destinationFile, sourceDir, destDir);
 
                     // Rename the native assembly files to follow standard naming conventions
@@ -139,7 +140,8 @@ namespace IronSoftware.Deployment
 
         protected virtual void Download(string url, string path)
         {
-            // Use async method but block for interface compatibility
+            // Use async method but block for interface compatibility; its awaits do not resume on
+            // the caller's synchronization context, so blocking here cannot deadlock.
             this.DownloadAsync(url, path).GetAwaiter().GetResult();
         }
 
@@ -167,13 +169,13 @@ namespace IronSoftware.Deployment
                         // Add TLS 1.2 support for HTTPS connections
                         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                         
-                        using (var response = await _httpClient.GetAsync(downloadUrl))
+                        using (var response = await _httpClient.GetAsync(downloadUrl).ConfigureAwait(false))
                         {
                             response.EnsureSuccessStatusCode();
 
                             using (var fileStream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None))
                             {
-                                await response.Content.CopyToAsync(fileStream);
+                                await response.Content.CopyToAsync(fileStream).ConfigureAwait(false);
                                 Logger.Log($"Successfully downloaded package from '{downloadUrl}'", ConsoleColor.DarkYellow);
                                 return; // Success!
                             }
@@ -187,7 +189,7 @@ namespace IronSoftware.Deployment
                         if (i < max_loops - 1)
                         {
                             // Wait a bit before retrying
-                            await System.Threading.Tasks.Task.Delay(1000 * (i + 1));
+                            await System.Threading.Tasks.Task.Delay(1000 * (i + 1)).ConfigureAwait(false);
                         }
                     }
                 }
@@ -434,6 +436,11 @@ namespace IronSoftware.Deployment
             {
                 var extension = System.IO.Path.GetExtension(file);
                 var newPath = System.IO.Path.Combine(directory, $"{newName}{extension}");
+                // A file renamed by an earlier run is replaced.
+                if (File.Exists(newPath))
+                {
+                    File.Delete(newPath);
+                }
                 File.Move(file, newPath);
             }
         }

@@ -304,8 +304,8 @@ namespace IronSoftware.Deployment
         }
 
         /// <summary>
-        /// Parses `whereis` output of the form "name: /dir/file ...". Only the text after the first
-        /// colon is passed to GetDirectoryName. Throws on no output, no colon, or no directory
+        /// Parses `whereis` output of the form "name: /dir/file ...". Only the first path after the
+        /// first colon is passed to GetDirectoryName. Throws on no output, no colon, or no directory
         /// part. Any other OS is reported as unsupported.
         /// </summary>
         private void SetFullPathToSystemLibraryDir()
@@ -324,7 +324,7 @@ namespace IronSoftware.Deployment
                     throw new FailedToLoadAssemblies("Failed to locate " + AssemblyName + " via 'whereis' command");
                 }
 
-                string path = System.IO.Path.GetDirectoryName(split[1]);
+                string path = System.IO.Path.GetDirectoryName(split[1].Trim().Split(' ')[0]);
                 if (string.IsNullOrWhiteSpace(path))
                 {
                     throw new FailedToLoadAssemblies($"Invalid directory '{path}' when parsing path for {AssemblyName}");
@@ -347,7 +347,7 @@ namespace IronSoftware.Deployment
                     throw new FailedToLoadAssemblies("Failed to locate " + AssemblyName + " via 'whereis' command");
                 }
 
-                string path = System.IO.Path.GetDirectoryName(split[1]);
+                string path = System.IO.Path.GetDirectoryName(split[1].Trim().Split(' ')[0]);
                 if (string.IsNullOrWhiteSpace(path))
                 {
                     throw new FailedToLoadAssemblies($"Invalid directory '{path}' when parsing path for {AssemblyName}");
@@ -402,7 +402,7 @@ namespace IronSoftware.Deployment
             else if (exceptions.All(e => e is FailedToLocateDeployment || e is FailedToDownloadDependencies || e is DownloadFailedException))
             {
                 // first, standard is that it wasn't downloaded, and not there at the start
-                string deployment_directories = Deployments.Select(d => d.ToString()).Aggregate((a, b) => a + ", " + b);
+                string deployment_directories = string.Join(", ", Deployments.Select(d => d.ToString()));
                 string msg = $"Unable to locate '{AssemblyName}' in {deployment_directories} nor in an embedded resource.";
 
                 // next, do we even have a downloadable source listed
