@@ -122,7 +122,7 @@ namespace RalviVo.Extensions
             try
             {
                 // Get the stream with the compressed dependency bundle
-                Stream stream = typeof(AssemblyAutoLoader).Assembly.GetManifestResourceStream(resourceNameDecoder(141));
+                using Stream stream = typeof(AssemblyAutoLoader).Assembly.GetManifestResourceStream(resourceNameDecoder(141));
 
                 // Only do any loading if we found an entry for it
                 if (stream != null)

@@ -73,7 +73,7 @@ namespace RalviVo.Extensions
             Monitor.Enter(syncRoot);
             try
             {
-                Stream manifestResourceStream = typeof(EmbeddedAssemblyResolver).Assembly.GetManifestResourceStream(resourceNameDecoder(86));
+                using Stream manifestResourceStream = typeof(EmbeddedAssemblyResolver).Assembly.GetManifestResourceStream(resourceNameDecoder(86));
                 if (manifestResourceStream != null)
                 {
                     // The index is read on the first resolve only. Later calls reuse the entries

@@ -130,9 +130,8 @@ namespace RalviVo.Extensions
         {
             if (info != null && info.OsVersion != null)
             {
-                // Checks Revision but yields three components, so a version with a build and no
-                // revision skips the three-part string.
-                if (info.OsVersion.Revision > 0)
+                // A version with a build part yields the three-part string first.
+                if (info.OsVersion.Build > 0)
                 {
                     yield return info.OsVersion.ToString(3);
                 }

@@ -47,9 +47,9 @@ namespace RalviVo.Extensions
                     {
                         service.LicenseKey = value;
                     }
-                }
 
-                _Key = value;
+                    _Key = value;
+                }
             }
         }
         /// <summary>
@@ -69,9 +69,9 @@ namespace RalviVo.Extensions
                         // instead of null.
                         service.ProductVersion = value == null ? "" : new AssemblyName(value.ProductAssembly.FullName ?? "").Version?.ToString() ?? "";
                     }
-                }
 
-                _InstallationDetails = value;
+                    _InstallationDetails = value;
+                }
             }
         }
 
@@ -92,8 +92,8 @@ namespace RalviVo.Extensions
         /// </summary>
         public decimal FlushIntervalSeconds
         {
-            // Integer division gives whole seconds only; a setting of 2.5 reads back as 2.
-            get => (decimal)(_FlushInterval / 1000);
+            // Decimal division keeps fractions; a setting of 2.5 reads back as 2.5.
+            get => (decimal)_FlushInterval / 1000;
             set
             {
                 // The value is kept in milliseconds; 0.5 seconds is stored as 500. A running timer
@@ -111,7 +111,7 @@ namespace RalviVo.Extensions
         /// </summary>
         public decimal BatchIntervalSeconds
         {
-            get => (decimal)(_FlushAfterInterval / 1000);
+            get => (decimal)_FlushAfterInterval / 1000;
             set
             {
                 _FlushAfterInterval = (int)(value * 1000);
@@ -129,9 +129,9 @@ namespace RalviVo.Extensions
                 if (string.IsNullOrWhiteSpace(value))
                     throw new ArgumentException(nameof(value));
 
-                // Only letters, digits, commas and whitespace are accepted, so dotted full names
-                // are rejected despite the message.
-                if (value.Any(ch => !char.IsLetterOrDigit(ch) && ch != ',' && !Char.IsWhiteSpace(ch)))
+                // Only letters, digits, dots, underscores, commas and whitespace are accepted, so
+                // fully qualified names pass.
+                if (value.Any(ch => !char.IsLetterOrDigit(ch) && ch != '.' && ch != '_' && ch != ',' && !Char.IsWhiteSpace(ch)))
                     throw new ArgumentException("Format is fully qualified calling class names, separated by comma");
 
                 IEnumerable<string> valuesTrimmed = (from str in value.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries) select str.Trim());
@@ -256,8 +256,9 @@ namespace RalviVo.Extensions
             // order, so equal calls yield equal names. For example, method "A.B.Read" with
             // path="x" and options=null gives "A.B.Read:path=True", since null arguments are
             // skipped.
+            // The values are already summarized, so they are written as they are.
             string paramsString = string.Join(":", parameters.Select(kvp =>
-                $"{kvp.Key}={ToBatchParameterValue(kvp.Value)}"));
+                $"{kvp.Key}={kvp.Value}"));
 
             return $"{className}:{paramsString}";
         }
@@ -392,7 +393,7 @@ namespace RalviVo.Extensions
                 Enum e => e.ToString(),
                 Array a => a.Length > 0,
                 System.Collections.IDictionary d => d.Count > 0,
-                System.Collections.IEnumerable e => e.GetEnumerator().MoveNext(),
+                System.Collections.IEnumerable e => e.Cast<object>().Any(),
                 _ => true
             };
         }

@@ -71,14 +71,14 @@ namespace RalviVo.Extensions
             // Note: This class is written defensively because we don't want to mid-way
             //       extract unsupported binaries for this OS (eg windows code on a mac)
 
-            var lockpath = destination;
-            // Locks on the destination string. Only the same string instance, such as an interned
-            // string, makes two callers block each other.
+            // Locks on the interned destination string, so two callers with equal paths block
+            // each other.
+            var lockpath = string.Intern(destination);
             lock (lockpath)
             {
                 try
                 {
-                    using (var archive = new FileStream(path, FileMode.Open))
+                    using (var archive = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
                         //use System.Io.Compression
                         using (var zipped = new System.IO.Compression.ZipArchive(archive, System.IO.Compression.ZipArchiveMode.Read, leaveOpen: false))

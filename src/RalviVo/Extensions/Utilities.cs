@@ -184,7 +184,7 @@ namespace RalviVo.Extensions
 
 
         /// <summary>
-        /// Replaces the first occurrence of the target string
+        /// Replaces the last occurrence of the target string
         /// </summary>
         /// <param name="sourceString"></param>
         /// <param name="targetString"></param>
@@ -192,8 +192,8 @@ namespace RalviVo.Extensions
         /// <returns>return the string value with replaced string</returns>
         public static string ReplaceLast(string sourceString, string targetString, string replaceWithString)
         {
-            // Despite the name, IndexOf finds the first occurrence, so only that one is replaced.
-            int index = sourceString.IndexOf(targetString, StringComparison.InvariantCulture);
+            // LastIndexOf finds the last occurrence, so only that one is replaced.
+            int index = sourceString.LastIndexOf(targetString, StringComparison.InvariantCulture);
 
             // When the target is absent, the source is returned unchanged.
             if(index >= 0)

@@ -47,6 +47,9 @@ namespace RalviVo.Extensions
                     {
                         entry.xelrdd = value;
                     }
+                    // The field is written under the lock, so an entry created meanwhile takes
+                    // the new identifier from the property getter.
+                    userIdentifier = value;
                 }
                 finally
                 {
@@ -55,9 +58,6 @@ namespace RalviVo.Extensions
                         System.Threading.Monitor.Exit(obj);
                     }
                 }
-                // The field is written after the lock is released. Entries created in between take
-                // their identifier from the property getter, which reads this field.
-                userIdentifier = value;
             }
         }
         public nmwsmn eqcoac
@@ -80,6 +80,7 @@ namespace RalviVo.Extensions
                         // empty strings for both fields.
                         entry.quwwev = value != null ? new System.Reflection.AssemblyName(value.wvfsbs.FullName ?? "").Version?.ToString() ?? "" : "";
                     }
+                    productInfo = value;
                 }
                 finally
                 {
@@ -88,7 +89,6 @@ namespace RalviVo.Extensions
                         System.Threading.Monitor.Exit(obj);
                     }
                 }
-                productInfo = value;
             }
         }
         public decimal eqcoad
@@ -229,7 +229,8 @@ namespace RalviVo.Extensions
             {
                 return methodName;
             }
-            string arg = string.Join(nmwsyk.ttjrlk(4197), parameters.Select(pair => string.Format(nmwsyk.ttjrlk(4931), pair.Key, nmwsyd.fdcxnw(pair.Value))));
+            // The values are already summarized, so they are written as they are.
+            string arg = string.Join(nmwsyk.ttjrlk(4197), parameters.Select(pair => string.Format(nmwsyk.ttjrlk(4931), pair.Key, pair.Value)));
             return methodName + nmwsyk.ttjrlk(4197) + arg;
         }
         public int fdcxnp(string methodName, System.Collections.Generic.Dictionary<string, object> parameters = null)
@@ -339,7 +340,7 @@ namespace RalviVo.Extensions
                 Enum enumValue => enumValue.ToString(),
                 Array array => array.Length > 0,
                 System.Collections.IDictionary dictionary => dictionary.Count > 0,
-                System.Collections.IEnumerable enumerable => enumerable.GetEnumerator().MoveNext(),
+                System.Collections.IEnumerable enumerable => enumerable.Cast<object>().Any(),
                 _ => true,
             };
         }

@@ -487,6 +487,9 @@ namespace RalviVo.Extensions
             if (entry.ejaghn != null)
             {
                 ReturnProperties(entry.ejaghn);
+                // The pooled entry lets go of the dictionary, so clearing it on reuse cannot
+                // wipe the properties of an event that rented the dictionary since.
+                entry.ejaghn = null;
             }
             ReturnEvent(entry);
         }

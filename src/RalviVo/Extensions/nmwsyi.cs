@@ -167,8 +167,8 @@ namespace RalviVo.Extensions
                     try
                     {
                         FileInfo fileInfo = new FileInfo(text);
-                        // Removes files created more than seven days ago.
-                        if (fileInfo.CreationTime < DateTime.UtcNow.AddDays(-7.0))
+                        // Removes files created more than seven days ago, both times in UTC.
+                        if (fileInfo.CreationTimeUtc < DateTime.UtcNow.AddDays(-7.0))
                         {
                             File.Delete(text);
                         }
