@@ -143,8 +143,6 @@ namespace CyroRix
                     var tarArchive = TarArchive.CreateInputTarArchive(stream, Encoding.Default);
                     tarArchive.ExtractContents(SaveDirectoryPath);
                     tarArchive.Close();
-                    stream.Close();
-                    fileStream.Close();
                 }
             }
             else

@@ -183,8 +183,6 @@ namespace CyroRix
                     TarArchive tarArchive = TarArchive.CreateInputTarArchive(stream, Encoding.Default);
                     tarArchive.ExtractContents(SaveDirectoryPath);
                     tarArchive.Close();
-                    stream.Close();
-                    fileStream.Close();
                 }
             }
             else
