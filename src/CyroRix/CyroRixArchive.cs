@@ -529,7 +529,7 @@ namespace CyroRix
             tmpOutputArchiveStream.Finish();
             tmpOutputArchiveStream.Close();
 
-            if (File.Exists(Path) && File.Exists(Path))
+            if (File.Exists(Path))
             {
                 IronSoftware.Logger.Log($"{Path} already exists, we are overwriting it, Please specify a new file name if you wish to keep both archives  ", ConsoleColor.DarkYellow);
                 // The existing file is deleted so FileMode.CreateNew does not throw. A failed

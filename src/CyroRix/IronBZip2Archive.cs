@@ -14,7 +14,7 @@ namespace CyroRix
     public partial class IronBZip2Archive : IronBaseArchive
     {
         /// <summary>
-        /// Constructs a new instance of IBZip2Archive Class
+        /// Constructs a new instance of IronBZip2Archive Class
         /// </summary>
         public IronBZip2Archive()
         {
@@ -61,7 +61,7 @@ namespace CyroRix
             IronBZip2Archive result = new IronBZip2Archive();
             // Paths are expanded here, and Add expands each path again; a plain file passes
             // through unchanged.
-            foreach (string FileName in PopulatOutputFilelist(Paths))
+            foreach (string FileName in PopulateOutputFileList(Paths))
             {
                 result.Add(FileName);
             }
@@ -77,7 +77,7 @@ namespace CyroRix
         {
             // Identical to Add apart from the tracing call.
             byte[] buffer = new byte[4096];
-            foreach (string entryFilePath in PopulatOutputFilelist(new[] { EntryFilePath }))
+            foreach (string entryFilePath in PopulateOutputFileList(new[] { EntryFilePath }))
             {
                 using (FileStream SourceStream = File.OpenRead(entryFilePath))
                 {
@@ -101,7 +101,7 @@ namespace CyroRix
             Tracer.Trace(MethodBase.GetCurrentMethod());
 
             byte[] buffer = new byte[4096];
-            foreach (string entryFilePath in PopulatOutputFilelist(new[] { EntryFilePath }))
+            foreach (string entryFilePath in PopulateOutputFileList(new[] { EntryFilePath }))
             {
                 using (FileStream SourceStream = File.OpenRead(entryFilePath))
                 {
@@ -161,7 +161,7 @@ namespace CyroRix
         /// folder are taken; subfolders are not searched. A path that is neither a file nor a
         /// folder throws FileNotFoundException.
         /// </summary>
-        private static string[] PopulatOutputFilelist(string[] inputFilePaths)
+        private static string[] PopulateOutputFileList(string[] inputFilePaths)
         {
             // Runs the licence check on every call, including each recursive call for a file
             // inside a folder.
@@ -179,7 +179,7 @@ namespace CyroRix
                     if (Directory.Exists(InputFile))
                     {
                         foreach (string file in Directory.GetFiles(InputFile))
-                            fileList.AddRange(PopulatOutputFilelist(new[] { file }));
+                            fileList.AddRange(PopulateOutputFileList(new[] { file }));
                     }
                     else
                         throw new FileNotFoundException("invalid_file: " + InputFile + " File/Directory Not Found");
@@ -251,8 +251,8 @@ namespace CyroRix
             //Save Archive to disk
             using (var fileStream = new FileStream(Path, FileMode.CreateNew))
             {
-                var stream = _internalStream.ToArray();
-                fileStream.Write(stream, 0, stream.Length);
+                var bytes = _internalStream.ToArray();
+                fileStream.Write(bytes, 0, bytes.Length);
                 //Force file to be written.
                 fileStream.Flush(flushToDisk: true);
             }

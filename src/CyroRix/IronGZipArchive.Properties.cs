@@ -10,6 +10,6 @@ namespace CyroRix
         /// <summary>
         /// Extension that marks a gzip archive holding a tar bundle.
         /// </summary>
-        private const string DefaultTarFileExtention = ".tar";
+        private const string DefaultTarFileExtension = ".tar";
     }
 }

@@ -98,7 +98,7 @@ namespace CyroRix
             // Every path goes into one gzip stream, so several files come out as a single
             // concatenated file when unpacked.
             IronGZipArchive result = new IronGZipArchive(Compression);
-            foreach (string FileName in PopulatOutputFilelist(Paths))
+            foreach (string FileName in PopulateOutputFileList(Paths))
             {
                 result.Add(FileName);
             }
@@ -114,7 +114,7 @@ namespace CyroRix
         {
             // Identical to Add apart from the tracing call.
             byte[] buffer = new byte[4096];
-            foreach (string entryFilePath in PopulatOutputFilelist(new[] { EntryFilePath }))
+            foreach (string entryFilePath in PopulateOutputFileList(new[] { EntryFilePath }))
             {
                 using (FileStream SourceStream = File.OpenRead(entryFilePath))
                 {
@@ -139,7 +139,7 @@ namespace CyroRix
             Tracer.Trace(MethodBase.GetCurrentMethod());
 
             byte[] buffer = new byte[4096];
-            foreach (string entryFilePath in PopulatOutputFilelist(new[] { EntryFilePath }))
+            foreach (string entryFilePath in PopulateOutputFileList(new[] { EntryFilePath }))
             {
                 using (FileStream SourceStream = File.OpenRead(entryFilePath))
                 {
@@ -173,8 +173,8 @@ namespace CyroRix
                 Directory.CreateDirectory(SaveDirectoryPath);
 
             // Matches "x.tar.gz" (by the inner extension), "x.tgz", and a path whose own extension
-            // equals DefaultTarFileExtention.
-            if (Path.GetExtension(GetArchiveName(ArchiveSourcePath)) == DefaultTarFileExtention || Path.GetExtension(ArchiveSourcePath) == DefaultTarFileExtention || Path.GetExtension(ArchiveSourcePath) == ".tgz")
+            // equals DefaultTarFileExtension.
+            if (Path.GetExtension(GetArchiveName(ArchiveSourcePath)) == DefaultTarFileExtension || Path.GetExtension(ArchiveSourcePath) == DefaultTarFileExtension || Path.GetExtension(ArchiveSourcePath) == ".tgz")
             {
                 // The usings close the file and the gzip stream even if extraction throws.
                 using (var fileStream = File.OpenRead(ArchiveSourcePath))
@@ -212,7 +212,7 @@ namespace CyroRix
         /// Same expansion rules as the BZip2 version: only files directly inside a folder are
         /// taken, and any path that is neither a file nor a folder throws.
         /// </summary>
-        private static string[] PopulatOutputFilelist(string[] inputFilePaths)
+        private static string[] PopulateOutputFileList(string[] inputFilePaths)
         {
             License.CheckLicense();
 
@@ -228,7 +228,7 @@ namespace CyroRix
                     if (Directory.Exists(InputFile))
                     {
                         foreach (string file in Directory.GetFiles(InputFile))
-                            fileList.AddRange(PopulatOutputFilelist(new[] { file }));
+                            fileList.AddRange(PopulateOutputFileList(new[] { file }));
                     }
                     else
                         throw new FileNotFoundException("invalid_file: " + InputFile + " File/Directory Not Found");
@@ -301,8 +301,8 @@ namespace CyroRix
             //Save Archive to disk
             using (var fileStream = new FileStream(Path, FileMode.CreateNew))
             {
-                var stream = _internalStream.ToArray();
-                fileStream.Write(stream, 0, stream.Length);
+                var bytes = _internalStream.ToArray();
+                fileStream.Write(bytes, 0, bytes.Length);
                 //Force file to be written.
                 fileStream.Flush(flushToDisk: true);
             }

@@ -211,10 +211,10 @@ namespace CyroRix
                 List<string> entryNames = new List<string>();
 
                 using (FileStream fileStream = File.OpenRead(_storedArchivePath))
-                using (TarInputStream zipStream = new TarInputStream(fileStream, System.Text.Encoding.Default))
+                using (TarInputStream tarStream = new TarInputStream(fileStream, System.Text.Encoding.Default))
                 {
                     TarEntry entry;
-                    while ((entry = zipStream.GetNextEntry()) != null)
+                    while ((entry = tarStream.GetNextEntry()) != null)
                     {
                         entryNames.Add(entry.Name);
                     }
