@@ -394,14 +394,14 @@ namespace CyroRix
         {
             try
             {
-                System.Collections.Generic.List<Entry> Entries = new System.Collections.Generic.List<Entry>();
+                System.Collections.Generic.List<Entry> entries = new System.Collections.Generic.List<Entry>();
                 foreach (ICSharpCode.SharpZipLib.Zip.ZipEntry zipEntry in zipFile)
                 {
                     Entry entry = new Entry(zipEntry);
-                    Entries.Add(entry);
+                    entries.Add(entry);
                 }
 
-                return Entries;
+                return entries;
             }
             catch (Exception ex)
             {
