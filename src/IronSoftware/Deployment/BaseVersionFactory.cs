@@ -35,8 +35,7 @@ namespace IronSoftware.Deployment
             const int build = 0;
             var revision = int.Parse(versionParts[2]);
 
-            var result = new Version(major, minor, build, revision);
-            return result;
+            return new Version(major, minor, build, revision);
         }
     }
 }

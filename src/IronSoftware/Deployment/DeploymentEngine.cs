@@ -55,16 +55,16 @@ namespace IronSoftware.Deployment
                         {
                             case OS.OSType.Linux:
                             case OS.OSType.OSX:
-                                var version = RuntimeInfo.GetArchitecture();
+                                var architecture = RuntimeInfo.GetArchitecture();
                                 // Architecture "x64" is renamed so the folder becomes lib/x86_64;
                                 // any other value, such as "arm64", is used unchanged.
-                                if(version == "x64")
+                                if(architecture == "x64")
                                 {
-                                    version = "x86_64";
+                                    architecture = "x86_64";
                                 }                                    
                                 // The program's path (the first command-line argument) is taken,
                                 // and "..", "lib" and the architecture are appended.
-                                basePath = Path.GetFullPath(Path.Combine(Environment.GetCommandLineArgs()[0], "..", "lib", version));
+                                basePath = Path.GetFullPath(Path.Combine(Environment.GetCommandLineArgs()[0], "..", "lib", architecture));
                                 break;
                             default:
                                 basePath = AppDomain.CurrentDomain.BaseDirectory;

@@ -96,9 +96,7 @@ namespace IronSoftware.Deployment
                 throw new FailedToLocateDeployment("Invalid assembly name (empty/null) while checking assemblies during deployment");
             }
 
-            bool exists = Directory.Exists(path);
-
-            if (!exists)
+            if (!Directory.Exists(path))
             {
                 throw new FailedToLocateDeployment($"The specified deployment directory '{path}' does not exist");
             }
@@ -370,22 +368,21 @@ namespace IronSoftware.Deployment
         /// </summary>
         private void ThrowRelevantException(List<Exception> exceptions)
         {
-            Exception tException = null;
+            Exception relevantException = null;
             string specialErrorMessage = null;
 
             if (exceptions.Any(e => e is CurrentPlatformUnsupportedException))
             {
-                tException = exceptions.First(e => e is CurrentPlatformUnsupportedException);
+                relevantException = exceptions.First(e => e is CurrentPlatformUnsupportedException);
             }
             else if (exceptions.Any(e => e is FailedToLoadAssemblies && !e.Message.Contains("cannot open shared object file: No such file or directory")))
             {
-                tException = exceptions.First(e => e is FailedToLoadAssemblies && !e.Message.Contains("cannot open shared object file: No such file or directory"));
+                relevantException = exceptions.First(e => e is FailedToLoadAssemblies && !e.Message.Contains("cannot open shared object file: No such file or directory"));
                 // This message hints at a bitness mismatch, so the hint is chosen from the current
                 // process's bitness.
-                if (tException.Message.Contains("not a valid Win32 application"))
+                if (relevantException.Message.Contains("not a valid Win32 application"))
                 {
-                    bool isProcess64Bit = Environment.Is64BitProcess;
-                    if (isProcess64Bit)
+                    if (Environment.Is64BitProcess)
                     {
                         specialErrorMessage = "Attempted to load a 32-bit dll in a 64-bit process or the dll is corrupt. Please check that 'runtimes/win-x64/native/' is being deployed correctly.";
                     }
@@ -397,7 +394,7 @@ namespace IronSoftware.Deployment
             }
             else if (exceptions.Any(e => e is IncorrectAssemblyVersion))
             {
-                tException = exceptions.First(e => e is IncorrectAssemblyVersion);
+                relevantException = exceptions.First(e => e is IncorrectAssemblyVersion);
             }
             else if (exceptions.All(e => e is FailedToLocateDeployment || e is FailedToDownloadDependencies || e is DownloadFailedException))
             {
@@ -427,22 +424,22 @@ namespace IronSoftware.Deployment
                     }
                 }
 
-                tException = new NoSuitableDeploymentFound(msg);
+                relevantException = new NoSuitableDeploymentFound(msg);
             }
             else
             {
-                tException = new AggregateException($"Multiple issues occurred while trying to deploy {Name}", exceptions);
+                relevantException = new AggregateException($"Multiple issues occurred while trying to deploy {Name}", exceptions);
             }
 
             // The hint becomes the outer message and the chosen exception is kept as the inner
             // exception.
             if (!string.IsNullOrWhiteSpace(specialErrorMessage))
             {
-                throw new NoSuitableDeploymentFound(specialErrorMessage, tException);
+                throw new NoSuitableDeploymentFound(specialErrorMessage, relevantException);
             }
             else
             {
-                throw tException;
+                throw relevantException;
             }
         }
 
@@ -458,8 +455,7 @@ namespace IronSoftware.Deployment
 
             var context = DeploymentConfigContextFactory.CreateContext();
             DeploymentConfigConverter converter = new DeploymentConfigConverter();
-            DeploymentConfig config = converter.Read(deploymentConfigFilename, context);
-            return config;
+            return converter.Read(deploymentConfigFilename, context);
         }
 
         /// <summary>
