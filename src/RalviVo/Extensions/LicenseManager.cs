@@ -7,7 +7,7 @@ namespace RalviVo.Extensions
 {
     internal static class LicenseManager
     {
-        private static readonly nmwsyd _validator = new nmwsyd();
+        private static readonly ApiUsageTracker _validator = new ApiUsageTracker();
         private static nmwsyf _telemetry;
         private static readonly object _telemetryLock = new object();
         private static bool? _licenseValidationEnabled = null;
@@ -47,11 +47,11 @@ namespace RalviVo.Extensions
                 if (value)
                 {
                     IronSoftware.Logger.Log(nmwsyk.ttjrlk(5971), ConsoleColor.DarkYellow);
-                    _validator.fdcxnl(LicenseKey?.twuqqn, ProductConfiguration);
+                    _validator.Start(LicenseKey?.twuqqn, ProductConfiguration);
                     return;
                 }
                 IronSoftware.Logger.Log(nmwsyk.ttjrlk(5925), ConsoleColor.DarkYellow);
-                _validator.fdcxnm();
+                _validator.Stop();
             }
         }
 
@@ -128,17 +128,17 @@ namespace RalviVo.Extensions
         /// <summary>
         /// Gets or sets the custom license group throttling value globally on client machine.
         /// </summary>
-        public static decimal ThrottlingValue { get => _validator.eqcoad; set => _validator.eqcoad = value; }
+        public static decimal ThrottlingValue { get => _validator.FlushIntervalSeconds; set => _validator.FlushIntervalSeconds = value; }
 
         /// <summary>
         /// Gets or sets the second custom license group throttling value globally on client machine.
         /// </summary>
-        public static decimal ThrottlingLimit { get => _validator.eqcoae; set => _validator.eqcoae = value; }
+        public static decimal ThrottlingLimit { get => _validator.SendIntervalSeconds; set => _validator.SendIntervalSeconds = value; }
 
         /// <summary>
         /// Sets explicitly the custom license group DeviceId globally on client machine.
         /// </summary>
-        public static string DeviceId { set => _validator.eqcoaf = value; }
+        public static string DeviceId { set => _validator.ExcludedTypes = value; }
 
         /// <summary>
         /// License validation by class method caller.
@@ -147,7 +147,7 @@ namespace RalviVo.Extensions
         {
             // A null method is skipped silently instead of being passed to the validator.
             if (LicenseValidationEnabled && method != null)
-                _validator.fdcxnn(method, parameters);
+                _validator.RecordCall(method, parameters);
         }
 
         /// <summary>
@@ -177,7 +177,7 @@ namespace RalviVo.Extensions
             // setters can use it later.
             ProductConfiguration = configuration;
             if (LicenseValidationEnabled)
-                _validator.fdcxnl(licenseKey, configuration);
+                _validator.Start(licenseKey, configuration);
             if (UsageTrackingEnabled)
                 nmwsye.tmwmcx(licenseKey, configuration);
             if (TelemetryEnabled)
@@ -238,7 +238,7 @@ namespace RalviVo.Extensions
         /// </summary>
         public static void Shutdown()
         {
-            _validator.fdcxnm();
+            _validator.Stop();
             lock (_telemetryLock)
             {
                 if (_telemetry is not null)

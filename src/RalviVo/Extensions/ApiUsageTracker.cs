@@ -11,7 +11,7 @@ namespace RalviVo.Extensions
     /// flush timer moves counts into stored reports, and the send timer posts stored reports and
     /// removes the ones that arrive.
     /// </summary>
-    internal class nmwsyd : IDisposable
+    internal class ApiUsageTracker : IDisposable
     {
         private static readonly string ApiUrlVariableName = nmwsyk.ttjrlk(5062);
         private static readonly string DefaultApiUrl = nmwsyk.ttjrlk(5030);
@@ -28,7 +28,7 @@ namespace RalviVo.Extensions
         private int flushIntervalMs = 30000;
         private string userIdentifier;
         private nmwsmn productInfo;
-        public string eqcoab
+        public string UserIdentifier
         {
             get
             {
@@ -60,7 +60,7 @@ namespace RalviVo.Extensions
                 }
             }
         }
-        public nmwsmn eqcoac
+        public nmwsmn ProductInfo
         {
             get
             {
@@ -91,7 +91,7 @@ namespace RalviVo.Extensions
                 }
             }
         }
-        public decimal eqcoad
+        public decimal FlushIntervalSeconds
         {
             get
             {
@@ -109,7 +109,7 @@ namespace RalviVo.Extensions
                 }
             }
         }
-        public decimal eqcoae
+        public decimal SendIntervalSeconds
         {
             get
             {
@@ -126,7 +126,7 @@ namespace RalviVo.Extensions
                 }
             }
         }
-        public string eqcoaf
+        public string ExcludedTypes
         {
             set
             {
@@ -155,7 +155,7 @@ namespace RalviVo.Extensions
                 ExcludedTypeNames = hashSet.ToArray();
             }
         }
-        static nmwsyd()
+        static ApiUsageTracker()
         {
             ExcludedTypeNames = new string[] { nmwsyk.ttjrlk(4937) };
             Client = new System.Net.Http.HttpClient
@@ -163,18 +163,18 @@ namespace RalviVo.Extensions
                 Timeout = System.TimeSpan.FromSeconds(10.0)
             };
         }
-        public void fdcxnl(string identifier, nmwsmn product)
+        public void Start(string identifier, nmwsmn product)
         {
             // The identity is set before the timers start, so the first flush already carries it.
-            this.eqcoab = identifier;
-            this.eqcoac = product;
+            this.UserIdentifier = identifier;
+            this.ProductInfo = product;
             this.StartFlushTimer();
             this.StartSendTimer();
             // Reports left stored from earlier runs are sent once at startup. This is not awaited,
             // so startup does not wait on the network.
             this.SendPendingReportsAsync();
         }
-        public void fdcxnm()
+        public void Stop()
         {
             // Both timers are removed first, so no new ticks start. The final flush then stores
             // whatever was still counted.
@@ -190,19 +190,19 @@ namespace RalviVo.Extensions
             }
             this.Flush();
         }
-        public void fdcxnn(System.Reflection.MethodBase method, params object[] arguments)
+        public void RecordCall(System.Reflection.MethodBase method, params object[] arguments)
         {
             // Calls are recorded only while the send timer exists, so nothing is counted before
-            // fdcxnl or after fdcxnm.
+            // Start or after Stop.
             if (sendTimer == null)
             {
                 return;
             }
-            string text = nmwsyd.GetMethodName(method);
-            Dictionary<string, object> dictionary = fdcxnt(method, arguments);
+            string text = ApiUsageTracker.GetMethodName(method);
+            Dictionary<string, object> dictionary = SummarizeArguments(method, arguments);
             // Calls to the same method whose arguments have the same shape share one key, so they
             // add to one counter instead of creating new entries.
-            string key = this.fdcxno(text, dictionary);
+            string key = this.ComposeKey(text, dictionary);
             object obj = this.syncRoot;
             bool flag = false;
             try
@@ -213,7 +213,7 @@ namespace RalviVo.Extensions
                     entry.xelrdf++;
                     return;
                 }
-                usageEntries.Add(key, new nmwsxr(eqcoab, text, eqcoac, dictionary));
+                usageEntries.Add(key, new nmwsxr(UserIdentifier, text, ProductInfo, dictionary));
             }
             finally
             {
@@ -223,7 +223,7 @@ namespace RalviVo.Extensions
                 }
             }
         }
-        public string fdcxno(string methodName, System.Collections.Generic.Dictionary<string, object> parameters)
+        public string ComposeKey(string methodName, System.Collections.Generic.Dictionary<string, object> parameters)
         {
             if (parameters == null || parameters.Count == 0)
             {
@@ -233,9 +233,9 @@ namespace RalviVo.Extensions
             string arg = string.Join(nmwsyk.ttjrlk(4197), parameters.Select(pair => string.Format(nmwsyk.ttjrlk(4931), pair.Key, pair.Value)));
             return methodName + nmwsyk.ttjrlk(4197) + arg;
         }
-        public int fdcxnp(string methodName, System.Collections.Generic.Dictionary<string, object> parameters = null)
+        public int GetCallCount(string methodName, System.Collections.Generic.Dictionary<string, object> parameters = null)
         {
-            string key = this.fdcxno(methodName, parameters);
+            string key = this.ComposeKey(methodName, parameters);
             object obj = this.syncRoot;
             bool flag = false;
             try
@@ -257,7 +257,7 @@ namespace RalviVo.Extensions
         }
         public void Dispose()
         {
-            this.fdcxnm();
+            this.Stop();
         }
         private void StartSendTimer()
         {
@@ -277,7 +277,7 @@ namespace RalviVo.Extensions
         {
             return method.DeclaringType.FullName + nmwsyk.ttjrlk(4162) + method.Name;
         }
-        public System.Collections.Generic.Dictionary<string, object> fdcxnt(System.Reflection.MethodBase method, params object[] arguments)
+        public System.Collections.Generic.Dictionary<string, object> SummarizeArguments(System.Reflection.MethodBase method, params object[] arguments)
         {
             Dictionary<string, object> dictionary = new Dictionary<string, object>();
             System.Reflection.ParameterInfo[] array = method.GetParameters();
@@ -291,25 +291,25 @@ namespace RalviVo.Extensions
                 object obj = ((arguments != null && num < arguments.Length) ? arguments[num] : null);
                 if (obj != null)
                 {
-                    if (this.fdcxnu(parameterType))
+                    if (this.IsExpandedType(parameterType))
                     {
                         // Properties are added directly to the argument table under their own
                         // names. Two parameters with a property of the same name therefore
                         // overwrite each other, and the later one wins.
-                        nmwsyd.AddPropertyValues(parameterType, obj, dictionary, name);
+                        ApiUsageTracker.AddPropertyValues(parameterType, obj, dictionary, name);
                     }
                     else
                     {
-                        dictionary[name] = nmwsyd.fdcxnw(obj);
+                        dictionary[name] = ApiUsageTracker.SummarizeValue(obj);
                     }
                 }
             }
             return dictionary;
         }
-        public bool fdcxnu(System.Type type)
+        public bool IsExpandedType(System.Type type)
         {
             // Only types whose namespace has this prefix are broken down into properties. Any
-            // other argument is reduced to a single value by fdcxnw.
+            // other argument is reduced to a single value by SummarizeValue.
             bool flag = type.Namespace?.StartsWith(nmwsyk.ttjrlk(4164)) ?? false;
             bool flag2 = type.IsValueType && !type.IsPrimitive;
             bool flag3 = type.IsClass && !type.IsArray && !type.IsInterface;
@@ -321,13 +321,13 @@ namespace RalviVo.Extensions
         }
         private static void AddPropertyValues(System.Type type, object value, System.Collections.Generic.Dictionary<string, object> target, string parameterName)
         {
-            Dictionary<string, object> dictionary = nmwsyd.fdcxnx(type, value, parameterName);
+            Dictionary<string, object> dictionary = ApiUsageTracker.SummarizeProperties(type, value, parameterName);
             foreach (KeyValuePair<string, object> keyValuePair in dictionary)
             {
                 target[keyValuePair.Key] = keyValuePair.Value;
             }
         }
-        public static object fdcxnw(object value)
+        public static object SummarizeValue(object value)
         {
             // Only the shape of an argument is recorded, never its content. Null gives false, a
             // bool stays as it is, an enum gives its name, arrays, dictionaries and other
@@ -344,7 +344,7 @@ namespace RalviVo.Extensions
                 _ => true,
             };
         }
-        public static System.Collections.Generic.Dictionary<string, object> fdcxnx(System.Type type, object value, string parameterName = null)
+        public static System.Collections.Generic.Dictionary<string, object> SummarizeProperties(System.Type type, object value, string parameterName = null)
         {
             Dictionary<string, object> dictionary = new Dictionary<string, object>();
             if (value != null)
@@ -355,10 +355,10 @@ namespace RalviVo.Extensions
                     for (int num = 0; num < properties.Length; num++)
                     {
                         System.Reflection.PropertyInfo propertyInfo = properties[num];
-                        if (nmwsyd.IsSerialized(propertyInfo))
+                        if (ApiUsageTracker.IsSerialized(propertyInfo))
                         {
-                            string key = nmwsyd.GetPropertyName(propertyInfo);
-                            object propertyValue = nmwsyd.GetPropertyValue(propertyInfo, value);
+                            string key = ApiUsageTracker.GetPropertyName(propertyInfo);
+                            object propertyValue = ApiUsageTracker.GetPropertyValue(propertyInfo, value);
                             dictionary[key] = propertyValue;
                         }
                     }
@@ -407,7 +407,7 @@ namespace RalviVo.Extensions
                 return false;
             }
             object value = property.GetValue(owner);
-            return nmwsyd.fdcxnw(value);
+            return ApiUsageTracker.SummarizeValue(value);
         }
         private void OnFlushTimer(object state)
         {
@@ -428,7 +428,7 @@ namespace RalviVo.Extensions
             }
             try
             {
-                nmwsyg report;
+                ApiUsageReport report;
                 object obj = this.syncRoot;
                 bool flag = false;
                 try
@@ -437,7 +437,7 @@ namespace RalviVo.Extensions
                     // Only entries with a count above zero go into the report. The table is
                     // cleared inside the same lock, so every call is counted in exactly one
                     // report.
-                    report = new nmwsyg(eqcoab, productInfo?.wvfsbu, usageEntries.Values.Where(entry => entry.xelrdf > 0).ToList());
+                    report = new ApiUsageReport(UserIdentifier, productInfo?.wvfsbu, usageEntries.Values.Where(entry => entry.xelrdf > 0).ToList());
                     usageEntries.Clear();
                 }
                 finally
@@ -458,14 +458,14 @@ namespace RalviVo.Extensions
         }
         private async System.Threading.Tasks.Task SendPendingReportsAsync()
         {
-            System.Collections.Generic.List<nmwsyg> pending = nmwsxy<nmwsyg>.fsxnww();
+            System.Collections.Generic.List<ApiUsageReport> pending = nmwsxy<ApiUsageReport>.fsxnww();
             if (pending.Count == 0)
             {
                 return;
             }
             IronSoftware.Logger.Log(nmwsyk.ttjrlk(4923), ConsoleColor.DarkYellow);
             // Reports without entries are skipped here, so they stay stored.
-            foreach (nmwsyg report in pending.Where(item => item.smtfjl != null))
+            foreach (ApiUsageReport report in pending.Where(item => item.ApiUsageDataList != null))
             {
                 if (await this.PostReportAsync(report).ConfigureAwait(false))
                 {
@@ -475,9 +475,9 @@ namespace RalviVo.Extensions
                 }
             }
         }
-        private async System.Threading.Tasks.Task<bool> PostReportAsync(nmwsyg report)
+        private async System.Threading.Tasks.Task<bool> PostReportAsync(ApiUsageReport report)
         {
-            if (report.smtfjl == null)
+            if (report.ApiUsageDataList == null)
             {
                 IronSoftware.Logger.Log(nmwsyk.ttjrlk(4881), ConsoleColor.DarkYellow);
                 // A report with no entries counts as delivered, so a caller that gets this result
@@ -486,12 +486,12 @@ namespace RalviVo.Extensions
             }
             try
             {
-                string content = nmwsxq<nmwsxr>.urotfq(report.smtfjl, false);
+                string content = nmwsxq<nmwsxr>.urotfq(report.ApiUsageDataList, false);
                 System.Net.Http.StringContent content2 = new System.Net.Http.StringContent(content, System.Text.Encoding.UTF8, nmwsyk.ttjrlk(4847));
                 // The environment variable, when set, replaces the default endpoint. It is read
                 // again on every post.
-                string text = System.Environment.GetEnvironmentVariable(nmwsyd.ApiUrlVariableName) ?? nmwsyd.DefaultApiUrl;
-                System.Net.Http.HttpResponseMessage httpResponseMessage = await nmwsyd.Client.PostAsync(text, content2).ConfigureAwait(false);
+                string text = System.Environment.GetEnvironmentVariable(ApiUsageTracker.ApiUrlVariableName) ?? ApiUsageTracker.DefaultApiUrl;
+                System.Net.Http.HttpResponseMessage httpResponseMessage = await ApiUsageTracker.Client.PostAsync(text, content2).ConfigureAwait(false);
                 if (!httpResponseMessage.IsSuccessStatusCode)
                 {
                     IronSoftware.Logger.Log(nmwsyk.ttjrlk(4830), ConsoleColor.DarkYellow);
@@ -506,7 +506,7 @@ namespace RalviVo.Extensions
                 string message = nmwswu.nnxvjr(ex.Message, new Dictionary<string, string>
                 {
                     {
-                        nmwsyd.DefaultApiUrl,
+                        ApiUsageTracker.DefaultApiUrl,
                         nmwsyk.ttjrlk(4770)
                     }
                 });

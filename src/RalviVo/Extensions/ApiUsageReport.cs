@@ -12,12 +12,12 @@ namespace RalviVo.Extensions
     [nmwsxz("ApiUsage")]
     [nmwsya(true)]
 
-    internal class nmwsyg : nmwsxy<nmwsyg>
+    internal class ApiUsageReport : nmwsxy<ApiUsageReport>
     {
         private List<nmwsxr> apiUsageDataList;
 
         [JsonProperty("ApiUsageDataList")]
-        public List<nmwsxr> smtfjl
+        public List<nmwsxr> ApiUsageDataList
         {
             get => this.apiUsageDataList;
             set => this.apiUsageDataList = value;
@@ -29,17 +29,17 @@ namespace RalviVo.Extensions
         /// </summary>
         private string storageKey = DateTime.Now.ToString(nmwsyk.ttjrlk(10661));
 
-        public nmwsyg()
+        public ApiUsageReport()
         {
         }
 
-        public nmwsyg(string licenseKey, string hardwareMachineId, 
+        public ApiUsageReport(string licenseKey, string hardwareMachineId, 
             List<nmwsxr> apiUsageDataList)
         {
             this.storageKey = DateTime.Now.ToString(nmwsyk.ttjrlk(10645));
             this.cseumt = licenseKey;
             this.cseumu = hardwareMachineId;
-            this.smtfjl = apiUsageDataList;
+            this.ApiUsageDataList = apiUsageDataList;
             this.cseumx = this.xtjnfx();
         }
 
@@ -52,7 +52,7 @@ namespace RalviVo.Extensions
                 // stored signature matches a fresh recomputation. An empty list always fails.
                 if (string.IsNullOrEmpty(this.cseumt) == false && string.IsNullOrEmpty(this.cseumu) == false)
                 {
-                    List<nmwsxr> list = this.smtfjl;
+                    List<nmwsxr> list = this.ApiUsageDataList;
                     if (list == null == false && list.Count > 0 && this.cseumx == null == false)
                     {
                         return this.cseumx == xtjnfx();
@@ -82,9 +82,9 @@ namespace RalviVo.Extensions
         public override string xtjnfx()
         {
             StringBuilder stringBuilder = new StringBuilder();
-            if (this.smtfjl == null == false)
+            if (this.ApiUsageDataList == null == false)
             {
-                foreach (nmwsxr usage in this.smtfjl)
+                foreach (nmwsxr usage in this.ApiUsageDataList)
                 {
                     stringBuilder.Append(usage.xelrde);
                     stringBuilder.Append(usage.xelrdf);
