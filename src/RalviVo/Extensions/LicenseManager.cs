@@ -8,7 +8,7 @@ namespace RalviVo.Extensions
     internal static class LicenseManager
     {
         private static readonly ApiUsageTracker _validator = new ApiUsageTracker();
-        private static nmwsyf _telemetry;
+        private static TelemetryLogger _telemetry;
         private static readonly object _telemetryLock = new object();
         private static bool? _licenseValidationEnabled = null;
         private static bool? _usageTrackingEnabled = null;
@@ -98,8 +98,8 @@ namespace RalviVo.Extensions
                     lock (_telemetryLock)
                         if (_telemetry is null && LicenseKey != null && ProductConfiguration != null)
                         {
-                            _telemetry = new nmwsyf();
-                            _telemetry.ssfece(LicenseKey?.twuqqn, ProductConfiguration);
+                            _telemetry = new TelemetryLogger();
+                            _telemetry.Start(LicenseKey?.twuqqn, ProductConfiguration);
                         }
                     return;
                 }
@@ -107,9 +107,9 @@ namespace RalviVo.Extensions
                 lock (_telemetryLock)
                     if (_telemetry is not null)
                     {
-                        // Disabling calls ssfecf, but Shutdown calls Dispose; the two paths end
+                        // Disabling calls Stop, but Shutdown calls Dispose; the two paths end
                         // telemetry differently.
-                        _telemetry.ssfecf();
+                        _telemetry.Stop();
                         _telemetry = null;
                     }
             }
@@ -179,7 +179,7 @@ namespace RalviVo.Extensions
             if (LicenseValidationEnabled)
                 _validator.Start(licenseKey, configuration);
             if (UsageTrackingEnabled)
-                nmwsye.tmwmcx(licenseKey, configuration);
+                DevSeatReporter.ReportAsync(licenseKey, configuration);
             if (TelemetryEnabled)
                 StartTelemetry(configuration, licenseKey);
         }
@@ -194,8 +194,8 @@ namespace RalviVo.Extensions
                 // Returns early so a second start never replaces a running instance.
                 if (_telemetry is not null)
                     return;
-                _telemetry = new nmwsyf();
-                _telemetry.ssfece(licenseKey, configuration);
+                _telemetry = new TelemetryLogger();
+                _telemetry.Start(licenseKey, configuration);
             }
         }
 
@@ -206,7 +206,7 @@ namespace RalviVo.Extensions
         {
             if (!TelemetryEnabled) return;
             if (_telemetry == null) return;
-            _telemetry.ssfecq(configuration, code, name, value);
+            _telemetry.LogOperation(configuration, code, name, value);
         }
 
         /// <summary>
@@ -216,7 +216,7 @@ namespace RalviVo.Extensions
         {
             if (!TelemetryEnabled) return;
             if (_telemetry == null) return;
-            _telemetry.ssfecr(configuration, success, code, value);
+            _telemetry.LogResult(configuration, success, code, value);
         }
 
         /// <summary>
@@ -229,7 +229,7 @@ namespace RalviVo.Extensions
             // check; the other Report methods read the field twice.
             var telemetry = _telemetry;
             if (telemetry == null) return;
-            telemetry.ssfecs(name, properties);
+            telemetry.LogEvent(name, properties);
         }
 
         /// <summary>

@@ -12,7 +12,7 @@ namespace RalviVo.Extensions
     /// <summary>
     /// High-performance audit logger with connection pooling, batching, and async processing
     /// </summary>
-    internal class nmwsyf : IDisposable
+    internal class TelemetryLogger : IDisposable
     {
         // ========== STATIC FIELDS ==========
         private static readonly string EndpointVariable;
@@ -43,7 +43,7 @@ namespace RalviVo.Extensions
         private static Thread workerThread;
         private static readonly AutoResetEvent workSignal;
         private static readonly bool stopRequested;
-        private static readonly ConcurrentQueue<nmwsyf> activeLoggers;
+        private static readonly ConcurrentQueue<TelemetryLogger> activeLoggers;
 
         // ========== INSTANCE FIELDS ==========
         private Timer uploadTimer;
@@ -62,19 +62,19 @@ namespace RalviVo.Extensions
         private string sessionName;
         private nmwsmn product;
 
-        public string piwmsg
+        public string SessionName
         {
             get { return sessionName; }
             set { sessionName = value; }
         }
 
-        public nmwsmn piwmsh
+        public nmwsmn Product
         {
             get { return product; }
             set { product = value; }
         }
 
-        public decimal piwmsi
+        public decimal FlushIntervalSeconds
         {
             get { return flushIntervalMs / 1000m; }
             set
@@ -89,7 +89,7 @@ namespace RalviVo.Extensions
             }
         }    // Default 10 seconds
 
-        public decimal piwmsj
+        public decimal UploadIntervalSeconds
         {
             get { return uploadIntervalMs / 1000m; }
             set
@@ -140,7 +140,7 @@ namespace RalviVo.Extensions
             }
         }
 
-        public nmwsyf()
+        public TelemetryLogger()
         {
             string value = Environment.GetEnvironmentVariable(EndpointVariable);
             if (value == null)
@@ -152,10 +152,10 @@ namespace RalviVo.Extensions
             endpoint = string.Intern(value);
         }
 
-        public void ssfece(string name, nmwsmn productInfo)
+        public void Start(string name, nmwsmn productInfo)
         {
-            piwmsg = name;
-            piwmsh = productInfo;
+            SessionName = name;
+            Product = productInfo;
             productIdentifier = ((productInfo == null) ? "" : productInfo.wvfscd);
             // Register with the worker before uploading, so events logged from now on are flushed.
             // The upload is started without being awaited.
@@ -163,10 +163,10 @@ namespace RalviVo.Extensions
             UploadStoredBatchesAsync();
         }
 
-        public void ssfecf()
+        public void Stop()
         {
-            piwmsg = null;
-            piwmsh = null;
+            SessionName = null;
+            Product = null;
             Timer upload = uploadTimer;
             if (upload != null)
             {
@@ -186,7 +186,7 @@ namespace RalviVo.Extensions
 
         public void Dispose()
         {
-            ssfecf();
+            Stop();
         }
 
         private static nmwsxv RentEvent()
@@ -296,7 +296,7 @@ namespace RalviVo.Extensions
 
         private static void ProcessActiveLoggers()
         {
-            List<nmwsyf> list = new List<nmwsyf>();
+            List<TelemetryLogger> list = new List<TelemetryLogger>();
             while (true)
             {
                 if (!activeLoggers.TryDequeue(out var logger))
@@ -310,7 +310,7 @@ namespace RalviVo.Extensions
                     list.Add(logger);
                 }
             }
-            foreach (nmwsyf item in list)
+            foreach (TelemetryLogger item in list)
             {
                 // The worker flushes at FlushThreshold (25), even though Enqueue signals it only
                 // at 50. Below 25 pending events, the flush timer does the work instead.
@@ -325,7 +325,7 @@ namespace RalviVo.Extensions
             }
         }
 
-        internal static void ssfecp()
+        internal static void ClearPools()
         {
             while (eventPool.TryDequeue(out var _))
             {
@@ -347,12 +347,12 @@ namespace RalviVo.Extensions
         }
 
         /// <summary>
-        /// ssfecf nulls both fields, so a logger counts as stopped only after stop, or before
-        /// ssfece has set them.
+        /// Stop nulls both fields, so a logger counts as stopped only after stop, or before
+        /// Start has set them.
         /// </summary>
-        private bool IsStopped => piwmsg == null && piwmsh == null;
+        private bool IsStopped => SessionName == null && Product == null;
 
-        public void ssfecq(nmwsmn productInfo, int value, string label, double measurement)
+        public void LogOperation(nmwsmn productInfo, int value, string label, double measurement)
         {
             long sequence = Interlocked.Increment(ref operationCounter);
             // Sampling keeps only every SampleInterval-th call. With 10, calls 10, 20, 30 and so
@@ -384,7 +384,7 @@ namespace RalviVo.Extensions
             }
         }
 
-        public void ssfecr(nmwsmn productInfo, bool succeeded, int attempts, long elapsedMilliseconds)
+        public void LogResult(nmwsmn productInfo, bool succeeded, int attempts, long elapsedMilliseconds)
         {
             // Successes faster than 3000 ms are never recorded. Only failures and slow successes
             // reach the queue.
@@ -429,17 +429,17 @@ namespace RalviVo.Extensions
             }
         }
 
-        public void ssfecs(string eventType, Dictionary<string, object> properties)
+        public void LogEvent(string eventType, Dictionary<string, object> properties)
         {
             try
             {
                 nmwsxv entry = RentEvent();
                 entry.ejaghl = string.Intern(eventType);
-                nmwsmn productInfo = piwmsh;
+                nmwsmn productInfo = Product;
                 string productName = productInfo?.wvfsbu;
-                // Events logged before ssfece, or after ssfecf, are tagged with
+                // Events logged before Start, or after Stop, are tagged with
                 // UnknownProductName.
-                entry.ejaghm = productName != null ? string.Intern(piwmsh.wvfsbu) : UnknownProductName;
+                entry.ejaghm = productName != null ? string.Intern(Product.wvfsbu) : UnknownProductName;
                 // The caller's dictionary is stored as it is, not copied. It goes into the shared
                 // properties pool when the entry is recycled, so the caller must not keep using
                 // it.
@@ -552,7 +552,7 @@ namespace RalviVo.Extensions
                 }
                 // The batch is handed off for saving before any entry is recycled. Entries return
                 // to the pools only after this call returns without throwing.
-                new nmwsyi(list, ClientId, productIdentifier).fsxnwz();
+                new TelemetryRecord(list, ClientId, productIdentifier).fsxnwz();
                 foreach (nmwsxv item in list)
                 {
                     // If saving throws, the whole batch is lost, because the queue has already
@@ -569,22 +569,22 @@ namespace RalviVo.Extensions
         {
             try
             {
-                List<nmwsyi> storedBatches = nmwsyi.vucame();
+                List<TelemetryRecord> storedBatches = TelemetryRecord.LoadStoredRecords();
                 if (storedBatches.Count == 0)
                 {
                     return;
                 }
-                foreach (nmwsyi storedBatch in storedBatches)
+                foreach (TelemetryRecord storedBatch in storedBatches)
                 {
-                    if (storedBatch.usnjfw == null || storedBatch.usnjfw.Count == 0)
+                    if (storedBatch.TelemetryEvents == null || storedBatch.TelemetryEvents.Count == 0)
                     {
                         continue;
                     }
                     nmwsxw apiMessage = new nmwsxw
                     {
-                        lvrxco = storedBatch.usnjfw,
-                        lvrxcp = (storedBatch.usnjfy ?? productIdentifier),
-                        lvrxcq = (storedBatch.usnjfx ?? ClientId),
+                        lvrxco = storedBatch.TelemetryEvents,
+                        lvrxcp = (storedBatch.ProductVersion ?? productIdentifier),
+                        lvrxcq = (storedBatch.MachineId ?? ClientId),
                         lvrxcr = DateTime.UtcNow
                     };
                     // A batch is deleted only after the endpoint accepts it. Failed or timed-out
@@ -622,7 +622,7 @@ namespace RalviVo.Extensions
             }
         }
 
-        static nmwsyf()
+        static TelemetryLogger()
         {
             EndpointVariable = nmwsyk.ttjrlk(11862);
             workSignal = new AutoResetEvent(false);
@@ -633,7 +633,7 @@ namespace RalviVo.Extensions
             eventPool = new ConcurrentQueue<nmwsxv>();
             propertiesPool = new ConcurrentQueue<Dictionary<string, object>>();
             batchPool = new ConcurrentQueue<List<nmwsxv>>();
-            activeLoggers = new ConcurrentQueue<nmwsyf>();
+            activeLoggers = new ConcurrentQueue<TelemetryLogger>();
             DefaultEndpoint = nmwsyk.ttjrlk(11781);
         }
     }

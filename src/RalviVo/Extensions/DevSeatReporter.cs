@@ -8,9 +8,9 @@ using Newtonsoft.Json;
 
 namespace RalviVo.Extensions
 {
-    internal static class nmwsye
+    internal static class DevSeatReporter
     {
-        static nmwsye()
+        static DevSeatReporter()
         {
             endpointVariable = nmwsyk.ttjrlk(11747);
             defaultEndpoint = nmwsyk.ttjrlk(11713);
@@ -32,16 +32,16 @@ namespace RalviVo.Extensions
 
         private static readonly global::System.Net.Http.HttpClient httpClient;
 
-        public static async global::System.Threading.Tasks.Task tmwmcx(string key, global::RalviVo.Extensions.nmwsmn settings)
+        public static async global::System.Threading.Tasks.Task ReportAsync(string key, global::RalviVo.Extensions.nmwsmn settings)
         {
-            if (!global::RalviVo.Extensions.nmwsye.ShouldReport(key, settings))
+            if (!global::RalviVo.Extensions.DevSeatReporter.ShouldReport(key, settings))
             {
                 return;
             }
             // Every failure in the lookup (HTTP error, empty body, exception) comes back as
             // notFound, so a lookup that failed for any reason still falls through to
             // registration.
-            var (notFound, licenseData) = await global::RalviVo.Extensions.nmwsye.FetchExistingAsync().ConfigureAwait(false);
+            var (notFound, licenseData) = await global::RalviVo.Extensions.DevSeatReporter.FetchExistingAsync().ConfigureAwait(false);
             if (!notFound)
             {
                 // An existing record counts as registered, so the cached entry is stored with true
@@ -52,7 +52,7 @@ namespace RalviVo.Extensions
                 return;
             }
             // Registration runs only when no existing record could be obtained.
-            var (registered, registrationData) = await global::RalviVo.Extensions.nmwsye.RegisterAsync(key, settings).ConfigureAwait(false);
+            var (registered, registrationData) = await global::RalviVo.Extensions.DevSeatReporter.RegisterAsync(key, settings).ConfigureAwait(false);
             // The record is cached even when registration failed, storing registered = false with
             // the same seven-day expiry.
             cachedRecord = new global::RalviVo.Extensions.nmwsyh(machineIdentity ?? global::RalviVo.Extensions.nmwsxs.oybccl(key, settings), registered, settings.wvfsbu, global::System.DateTime.UtcNow.AddDays(validityDays), registrationData);
@@ -65,7 +65,7 @@ namespace RalviVo.Extensions
 
         private static bool ShouldReport(string key, global::RalviVo.Extensions.nmwsmn settings)
         {
-            if (!global::RalviVo.Extensions.nmwsye.IsReportingAllowed())
+            if (!global::RalviVo.Extensions.DevSeatReporter.IsReportingAllowed())
             {
                 global::IronSoftware.Logger.Log(nmwsyk.ttjrlk(4668), global::System.ConsoleColor.DarkYellow);
                 return false;
@@ -106,12 +106,12 @@ namespace RalviVo.Extensions
                 global::IronSoftware.Logger.Log(nmwsyk.ttjrlk(11612), global::System.ConsoleColor.DarkYellow);
                 // The environment variable, when set, overrides the built-in endpoint for both the
                 // lookup and the registration.
-                var endpoint = global::System.Environment.GetEnvironmentVariable(nmwsye.endpointVariable) ?? nmwsye.defaultEndpoint;
+                var endpoint = global::System.Environment.GetEnvironmentVariable(DevSeatReporter.endpointVariable) ?? DevSeatReporter.defaultEndpoint;
                 // Each identity field is escaped separately, and a null identity or field becomes
                 // an empty value so the query string is always well-formed.
                 var query = nmwswu.nnxvjs(endpoint) + nmwsyk.ttjrlk(11581) + global::System.Uri.EscapeDataString(machineIdentity?.xelrdd ?? string.Empty) + nmwsyk.ttjrlk(11561) + global::System.Uri.EscapeDataString(machineIdentity?.hofsgw ?? string.Empty) + nmwsyk.ttjrlk(11557) + global::System.Uri.EscapeDataString(machineIdentity?.hofsgy ?? string.Empty);
                 var request = new global::System.Net.Http.HttpRequestMessage { Method = global::System.Net.Http.HttpMethod.Get, RequestUri = new global::System.Uri(endpoint + query) };
-                var response = await nmwsye.httpClient.SendAsync(request).ConfigureAwait(false);
+                var response = await DevSeatReporter.httpClient.SendAsync(request).ConfigureAwait(false);
                 if (!response.IsSuccessStatusCode)
                 {
                     global::IronSoftware.Logger.Log(nmwsyk.ttjrlk(11537), global::System.ConsoleColor.DarkYellow);
@@ -133,7 +133,7 @@ namespace RalviVo.Extensions
             {
                 // Occurrences of the default endpoint in the exception text are replaced before
                 // logging, so the raw address is not written to the log.
-                var message = nmwswu.nnxvjr(ex.Message, new global::System.Collections.Generic.Dictionary<string, string> { { nmwsye.defaultEndpoint, nmwsyk.ttjrlk(11371) } });
+                var message = nmwswu.nnxvjr(ex.Message, new global::System.Collections.Generic.Dictionary<string, string> { { DevSeatReporter.defaultEndpoint, nmwsyk.ttjrlk(11371) } });
                 global::IronSoftware.Logger.Log(nmwsyk.ttjrlk(11358) + message + nmwsyk.ttjrlk(11292), global::System.ConsoleColor.DarkYellow);
                 return (true, null);
             }
@@ -150,10 +150,10 @@ namespace RalviVo.Extensions
             try
             {
                 global::IronSoftware.Logger.Log(nmwsyk.ttjrlk(11294), global::System.ConsoleColor.DarkYellow);
-                var content = new global::System.Net.Http.StringContent(global::RalviVo.Extensions.nmwsye.machineIdentity.urotfp(false), global::System.Text.Encoding.UTF8, nmwsyk.ttjrlk(12279));
-                var endpoint = global::System.Environment.GetEnvironmentVariable(nmwsye.endpointVariable) ?? nmwsye.defaultEndpoint;
+                var content = new global::System.Net.Http.StringContent(global::RalviVo.Extensions.DevSeatReporter.machineIdentity.urotfp(false), global::System.Text.Encoding.UTF8, nmwsyk.ttjrlk(12279));
+                var endpoint = global::System.Environment.GetEnvironmentVariable(DevSeatReporter.endpointVariable) ?? DevSeatReporter.defaultEndpoint;
                 var request = new global::System.Net.Http.HttpRequestMessage { Method = global::System.Net.Http.HttpMethod.Post, RequestUri = new global::System.Uri(endpoint), Content = content };
-                var response = await nmwsye.httpClient.SendAsync(request).ConfigureAwait(false);
+                var response = await DevSeatReporter.httpClient.SendAsync(request).ConfigureAwait(false);
                 // The status code is logged before the success check so failed registrations also
                 // record it.
                 global::IronSoftware.Logger.Log(nmwsyk.ttjrlk(12262) + string.Format(nmwsyk.ttjrlk(12214), response.StatusCode), global::System.ConsoleColor.DarkYellow);
@@ -168,7 +168,7 @@ namespace RalviVo.Extensions
             }
             catch (global::System.Exception ex)
             {
-                var message = nmwswu.nnxvjr(ex.Message, new global::System.Collections.Generic.Dictionary<string, string> { { nmwsye.defaultEndpoint, nmwsyk.ttjrlk(12119) } });
+                var message = nmwswu.nnxvjr(ex.Message, new global::System.Collections.Generic.Dictionary<string, string> { { DevSeatReporter.defaultEndpoint, nmwsyk.ttjrlk(12119) } });
                 global::IronSoftware.Logger.Log(nmwsyk.ttjrlk(12090) + message + nmwsyk.ttjrlk(12017), global::System.ConsoleColor.DarkYellow);
                 return (false, null);
             }

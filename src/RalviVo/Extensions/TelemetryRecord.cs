@@ -8,7 +8,7 @@ namespace RalviVo.Extensions
 {
     [nmwsxz("Telemetry")]
     [nmwsya(false)]
-    internal class nmwsyi : nmwsxy<nmwsyi>
+    internal class TelemetryRecord : nmwsxy<TelemetryRecord>
     {
         /// <summary>
         /// Record kept in the "Telemetry" store. It expires seven days after creation.
@@ -20,21 +20,21 @@ namespace RalviVo.Extensions
         private string productVersion;
 
         [JsonProperty("TelemetryEvents")]
-        public List<nmwsxv> usnjfw
+        public List<nmwsxv> TelemetryEvents
         {
             get => this.telemetryEvents;
             set => this.telemetryEvents = value;
         }
 
         [JsonProperty("MachineId")]
-        public string usnjfx
+        public string MachineId
         {
             get => this.machineId;
             set => this.machineId = value;
         }
 
         [JsonProperty("ProductVersion")]
-        public string usnjfy
+        public string ProductVersion
         {
             get => this.productVersion;
             set => this.productVersion = value;
@@ -45,7 +45,7 @@ namespace RalviVo.Extensions
         {
             get
             {
-                List<nmwsxv> list = this.usnjfw;
+                List<nmwsxv> list = this.TelemetryEvents;
                 // Valid only when there is at least one event and the stored signature matches a
                 // recomputation. A null or empty event list always fails.
                 if (list == null == false && list.Count > 0 && this.cseumx == null == false)
@@ -82,9 +82,9 @@ namespace RalviVo.Extensions
         public override string xtjnfx()
         {
             var stringBuilder = new System.Text.StringBuilder();
-            if (this.usnjfw != null)
+            if (this.TelemetryEvents != null)
             {
-                foreach (nmwsxv telemetryEvent in this.usnjfw)
+                foreach (nmwsxv telemetryEvent in this.TelemetryEvents)
                 {
                     stringBuilder.Append(telemetryEvent.ejaghl);
                     stringBuilder.Append(telemetryEvent.ejaghm);
@@ -107,8 +107,8 @@ namespace RalviVo.Extensions
                 }
             }
 
-            stringBuilder.Append(this.usnjfx);
-            stringBuilder.Append(this.usnjfy);
+            stringBuilder.Append(this.MachineId);
+            stringBuilder.Append(this.ProductVersion);
             stringBuilder.Append(this.cseumt);
             stringBuilder.Append(this.cseumu);
             stringBuilder.Append(this.cseumv);
@@ -117,15 +117,15 @@ namespace RalviVo.Extensions
             return nmwswn.fcvanm(text);
         }
 
-        public nmwsyi()
+        public TelemetryRecord()
         {
         }
 
-        public nmwsyi(List<nmwsxv> telemetry, string machineId, string productVersion)
+        public TelemetryRecord(List<nmwsxv> telemetry, string machineId, string productVersion)
         {
-            this.usnjfw = telemetry;
-            this.usnjfx = machineId;
-            this.usnjfy = productVersion;
+            this.TelemetryEvents = telemetry;
+            this.MachineId = machineId;
+            this.ProductVersion = productVersion;
             this.cseumu = nmwsyk.ttjrlk(10562);
             // Expiry is seven days from creation, in UTC.
             this.cseumv = new DateTime?(DateTime.UtcNow.AddDays(7.0));
@@ -136,9 +136,9 @@ namespace RalviVo.Extensions
         /// Records are read first, then stale files are removed. The returned list can still
         /// include records whose files were just deleted.
         /// </summary>
-        public static List<nmwsyi> vucame()
+        public static List<TelemetryRecord> LoadStoredRecords()
         {
-            List<nmwsyi> list = nmwsxy<nmwsyi>.fsxnww();
+            List<TelemetryRecord> list = nmwsxy<TelemetryRecord>.fsxnww();
             DeleteOldTelemetryFiles();
             return list;
         }
