@@ -198,11 +198,11 @@ namespace RalviVo.Extensions
             {
                 return;
             }
-            string text = ApiUsageTracker.GetMethodName(method);
+            string methodName = ApiUsageTracker.GetMethodName(method);
             Dictionary<string, object> dictionary = SummarizeArguments(method, arguments);
             // Calls to the same method whose arguments have the same shape share one key, so they
             // add to one counter instead of creating new entries.
-            string key = this.ComposeKey(text, dictionary);
+            string key = this.ComposeKey(methodName, dictionary);
             object obj = this.syncRoot;
             bool flag = false;
             try
@@ -213,7 +213,7 @@ namespace RalviVo.Extensions
                     entry.xelrdf++;
                     return;
                 }
-                usageEntries.Add(key, new nmwsxr(UserIdentifier, text, ProductInfo, dictionary));
+                usageEntries.Add(key, new nmwsxr(UserIdentifier, methodName, ProductInfo, dictionary));
             }
             finally
             {
@@ -280,27 +280,27 @@ namespace RalviVo.Extensions
         public System.Collections.Generic.Dictionary<string, object> SummarizeArguments(System.Reflection.MethodBase method, params object[] arguments)
         {
             Dictionary<string, object> dictionary = new Dictionary<string, object>();
-            System.Reflection.ParameterInfo[] array = method.GetParameters();
-            for (int num = 0; num < array.Length; num++)
+            System.Reflection.ParameterInfo[] parameters = method.GetParameters();
+            for (int index = 0; index < parameters.Length; index++)
             {
-                System.Reflection.ParameterInfo parameterInfo = array[num];
+                System.Reflection.ParameterInfo parameterInfo = parameters[index];
                 string name = parameterInfo.Name;
                 Type parameterType = parameterInfo.ParameterType;
                 // If fewer arguments are passed than the method declares, the missing ones are
                 // treated as null. Null arguments are left out of the key entirely.
-                object obj = ((arguments != null && num < arguments.Length) ? arguments[num] : null);
-                if (obj != null)
+                object argument = ((arguments != null && index < arguments.Length) ? arguments[index] : null);
+                if (argument != null)
                 {
                     if (this.IsExpandedType(parameterType))
                     {
                         // Properties are added directly to the argument table under their own
                         // names. Two parameters with a property of the same name therefore
                         // overwrite each other, and the later one wins.
-                        ApiUsageTracker.AddPropertyValues(parameterType, obj, dictionary, name);
+                        ApiUsageTracker.AddPropertyValues(parameterType, argument, dictionary, name);
                     }
                     else
                     {
-                        dictionary[name] = ApiUsageTracker.SummarizeValue(obj);
+                        dictionary[name] = ApiUsageTracker.SummarizeValue(argument);
                     }
                 }
             }
@@ -310,14 +310,14 @@ namespace RalviVo.Extensions
         {
             // Only types whose namespace has this prefix are broken down into properties. Any
             // other argument is reduced to a single value by SummarizeValue.
-            bool flag = type.Namespace?.StartsWith(nmwsyk.ttjrlk(4164)) ?? false;
-            bool flag2 = type.IsValueType && !type.IsPrimitive;
-            bool flag3 = type.IsClass && !type.IsArray && !type.IsInterface;
+            bool inLibraryNamespace = type.Namespace?.StartsWith(nmwsyk.ttjrlk(4164)) ?? false;
+            bool isStruct = type.IsValueType && !type.IsPrimitive;
+            bool isClass = type.IsClass && !type.IsArray && !type.IsInterface;
             bool isEnum = type.IsEnum;
             // Exclusion compares the simple type name, without namespace, and applies only to
             // classes.
-            bool flag4 = type.IsClass && ExcludedTypeNames.Contains(type.Name);
-            return flag && (flag2 || flag3 || isEnum) && !flag4;
+            bool isExcluded = type.IsClass && ExcludedTypeNames.Contains(type.Name);
+            return inLibraryNamespace && (isStruct || isClass || isEnum) && !isExcluded;
         }
         private static void AddPropertyValues(System.Type type, object value, System.Collections.Generic.Dictionary<string, object> target, string parameterName)
         {
@@ -370,9 +370,7 @@ namespace RalviVo.Extensions
                     // parameter name, or under the type name when no parameter name is given.
                     IronSoftware.Logger.Log(nmwsyk.ttjrlk(4157) + type.FullName + nmwsyk.ttjrlk(4112) + ex.Message + nmwsyk.ttjrlk(5115), ConsoleColor.DarkYellow);
                     dictionary = new Dictionary<string, object>();
-                    Dictionary<string, object> dictionary2 = dictionary;
-                    string key2 = parameterName ?? type.Name;
-                    dictionary2[key2] = true;
+                    dictionary[parameterName ?? type.Name] = true;
                     return dictionary;
                 }
             }
@@ -387,12 +385,12 @@ namespace RalviVo.Extensions
         {
             // The System.Text.Json name takes priority over the Newtonsoft name, which takes
             // priority over the CLR property name.
-            System.Text.Json.Serialization.JsonPropertyNameAttribute customAttribute = property.GetCustomAttribute<System.Text.Json.Serialization.JsonPropertyNameAttribute>();
-            Newtonsoft.Json.JsonPropertyAttribute customAttribute2 = property.GetCustomAttribute<Newtonsoft.Json.JsonPropertyAttribute>();
-            string name = customAttribute?.Name;
+            System.Text.Json.Serialization.JsonPropertyNameAttribute textJsonAttribute = property.GetCustomAttribute<System.Text.Json.Serialization.JsonPropertyNameAttribute>();
+            Newtonsoft.Json.JsonPropertyAttribute newtonsoftAttribute = property.GetCustomAttribute<Newtonsoft.Json.JsonPropertyAttribute>();
+            string name = textJsonAttribute?.Name;
             if (name == null)
             {
-                name = customAttribute2?.PropertyName;
+                name = newtonsoftAttribute?.PropertyName;
                 if (name == null)
                 {
                     name = property.Name;
@@ -486,13 +484,13 @@ namespace RalviVo.Extensions
             }
             try
             {
-                string content = nmwsxq<nmwsxr>.urotfq(report.ApiUsageDataList, false);
-                System.Net.Http.StringContent content2 = new System.Net.Http.StringContent(content, System.Text.Encoding.UTF8, nmwsyk.ttjrlk(4847));
+                string json = nmwsxq<nmwsxr>.urotfq(report.ApiUsageDataList, false);
+                System.Net.Http.StringContent content = new System.Net.Http.StringContent(json, System.Text.Encoding.UTF8, nmwsyk.ttjrlk(4847));
                 // The environment variable, when set, replaces the default endpoint. It is read
                 // again on every post.
-                string text = System.Environment.GetEnvironmentVariable(ApiUsageTracker.ApiUrlVariableName) ?? ApiUsageTracker.DefaultApiUrl;
-                System.Net.Http.HttpResponseMessage httpResponseMessage = await ApiUsageTracker.Client.PostAsync(text, content2).ConfigureAwait(false);
-                if (!httpResponseMessage.IsSuccessStatusCode)
+                string url = System.Environment.GetEnvironmentVariable(ApiUsageTracker.ApiUrlVariableName) ?? ApiUsageTracker.DefaultApiUrl;
+                System.Net.Http.HttpResponseMessage response = await ApiUsageTracker.Client.PostAsync(url, content).ConfigureAwait(false);
+                if (!response.IsSuccessStatusCode)
                 {
                     IronSoftware.Logger.Log(nmwsyk.ttjrlk(4830), ConsoleColor.DarkYellow);
                     return false;
