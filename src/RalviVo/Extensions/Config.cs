@@ -52,28 +52,28 @@ namespace RalviVo.Extensions
             // Assumes the assembly has a file location with a parent directory; otherwise Parent
             // is null and this throws.
             var directoryInfo = new global::System.IO.DirectoryInfo(global::System.IO.Path.GetDirectoryName(assembly.Location));
-            var text = directoryInfo.Parent.FullName;
-            string text2 = "";
+            var parentDirectory = directoryInfo.Parent.FullName;
+            string value = "";
             // The parent directory is searched before the assembly's own directory, so a parent
             // file overrides a local one.
-            foreach (string item in nmwsnd.xhwowo)
+            foreach (string fileName in nmwsnd.xhwowo)
             {
-                if (TryReadFile(key, text, item, out text2))
+                if (TryReadFile(key, parentDirectory, fileName, out value))
                 {
-                    return text2;
+                    return value;
                 }
             }
 
-            foreach (string item2 in nmwsnd.xhwowo)
+            foreach (string fileName in nmwsnd.xhwowo)
             {
-                if (TryReadFile(key, directoryInfo.FullName, item2, out text2))
+                if (TryReadFile(key, directoryInfo.FullName, fileName, out value))
                 {
-                    return text2;
+                    return value;
                 }
             }
 
             // Returns the last attempt's result, which is empty when no file gave a value.
-            return text2;
+            return value;
         }
 
         private bool TryReadFile(string key, string directory, string fileName, out string value)

@@ -179,20 +179,20 @@ namespace RalviVo.Extensions
 
                 // Skips an eleven-character prefix before the value; the slice length must match
                 // that prefix.
-                string text2 = item.Substring(11).Trim('"', '\'')
+                string versionText = item.Substring(11).Trim('"', '\'')
                     .Replace(nmwsyk.ttjrlk(21734), string.Empty);
-                text2 = ((text2 == string.Empty) ? nmwsyk.ttjrlk(21690) : text2);
+                versionText = ((versionText == string.Empty) ? nmwsyk.ttjrlk(21690) : versionText);
                 // Version.TryParse needs at least two components, so a single-number value like 12
                 // gets a suffix appended before parsing.
-                if (text2.IndexOf(nmwsyk.ttjrlk(21673),
+                if (versionText.IndexOf(nmwsyk.ttjrlk(21673),
                         StringComparison.OrdinalIgnoreCase) < 0)
                 {
-                    text2 += nmwsyk.ttjrlk(21660);
+                    versionText += nmwsyk.ttjrlk(21660);
                 }
 
                 // The last matching version line wins; a failed parse leaves result false even if
                 // an earlier line parsed.
-                result = global::System.Version.TryParse(text2, out version);
+                result = global::System.Version.TryParse(versionText, out version);
             }
 
             // Both a name and a parsed version are required; either alone reports failure with the
