@@ -21,11 +21,11 @@ namespace RalviVo.Extensions
         /// Any parse failure yields null, so null means the reply could not be read, not an empty
         /// file list.
         /// </summary>
-        public static FileListResult FromJson(string string_)
+        public static FileListResult FromJson(string json)
         {
             try
             {
-                return Newtonsoft.Json.JsonConvert.DeserializeObject<FileListResult>(string_);
+                return Newtonsoft.Json.JsonConvert.DeserializeObject<FileListResult>(json);
             }
             catch (Exception)        // Preventing parse error
             {

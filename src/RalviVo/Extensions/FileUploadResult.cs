@@ -19,11 +19,11 @@ namespace RalviVo.Extensions
         /// <summary>
         /// Any parse failure yields null; on a parsed reply with Ok false, Error holds the reason.
         /// </summary>
-        public static FileUploadResult FromJson(string string_)
+        public static FileUploadResult FromJson(string json)
         {
             try
             {
-                return Newtonsoft.Json.JsonConvert.DeserializeObject<FileUploadResult>(string_);
+                return Newtonsoft.Json.JsonConvert.DeserializeObject<FileUploadResult>(json);
             }
             catch (Exception)        // Preventing parse error
             {

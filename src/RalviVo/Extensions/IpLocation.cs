@@ -36,14 +36,14 @@ namespace RalviVo.Extensions
         /// <summary>
         /// This method will convert the given JSON into <see cref="IpLocation"/> object
         /// </summary>
-        /// <param name="string_"></param>
+        /// <param name="json"></param>
         /// <returns><see cref="IpLocation"/> object or null</returns>
-        public static IpLocation FromJson(string string_)
+        public static IpLocation FromJson(string json)
         {
             // Malformed JSON yields null instead of an exception, so callers must check for null.
             try
             {
-                return JsonConvert.DeserializeObject<IpLocation>(string_);
+                return JsonConvert.DeserializeObject<IpLocation>(json);
             }
             catch (Exception )        // Preventing parse error
             {
@@ -54,14 +54,14 @@ namespace RalviVo.Extensions
         /// <summary>
         /// This method will convert the given JSON into <see cref="T:System.Collections.Generic.List`1" /> object
         /// </summary>
-        /// <param name="string_"></param>
+        /// <param name="json"></param>
         /// <returns><see cref="T:System.Collections.Generic.List`1" /> object or null</returns>
-        public static List<IpLocation> FromJsonList(string string_)
+        public static List<IpLocation> FromJsonList(string json)
         {
             try
             {
                 // The list form takes a JSON array; an object or invalid text gives null.
-                return JsonConvert.DeserializeObject<List<IpLocation>>(string_);
+                return JsonConvert.DeserializeObject<List<IpLocation>>(json);
             }
             catch (Exception )        // Preventing parse error
             {

@@ -61,8 +61,8 @@ namespace RalviVo.Extensions
             message = data;
             var msg = PadMessage();
             // Padded length in 32-bit words; each 16 words form one 64-byte block.
-            var noOfBlocks = (uint)(msg.Length * 8) / 32;
-            for (uint i = 0; i < noOfBlocks / 16; i++)
+            var wordCount = (uint)(msg.Length * 8) / 32;
+            for (uint i = 0; i < wordCount / 16; i++)
             {
                 LoadBlock(msg, i);
                 ProcessBlock();
